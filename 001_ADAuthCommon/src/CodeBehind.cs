@@ -11,6 +11,7 @@ using ConfigReader;
 using DaldeRen;
 using System.Text;
 using KHelperFunctions;
+using KConfigManager;
 
 namespace ADAuth.Common
 {

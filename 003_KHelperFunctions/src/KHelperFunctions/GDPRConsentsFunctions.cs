@@ -1,5 +1,6 @@
 using ConfigReader;
 using DaldeRen;
+using KConfigManager;
 using MySql.Data.MySqlClient;
 using System;
 using System.Data;

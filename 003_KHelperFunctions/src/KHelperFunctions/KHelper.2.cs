@@ -246,7 +246,7 @@ namespace KHelperFunctions
             }
         }
 
-        public static void fnCaptureExceptionToLogs(string strAppName, string strLogName, string strFunctionName, Exception ex, string strDataToCapture, string siteName = "")
+        public static void fnCaptureExceptionToLogs(string strAppName, string strLogName, string strFunctionName, Exception ex, string strDataToCapture = "", string siteName = "")
         {
             Task.Run(() =>
             {

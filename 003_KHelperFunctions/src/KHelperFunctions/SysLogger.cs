@@ -23,12 +23,12 @@ namespace KHelperFunctions
 				{
 					// ConfigureAndWatch reloads the settings whenever this file changes.
 					XmlConfigurator.ConfigureAndWatch(fi);
-					FileLog.fnLogToFile("Syslog Initialized From File:" + strLog4NetFile, 4, false, false, "");
+					FileLog.fnLogToFile("Syslog Initialized From File:" + strLog4NetFile, 4, "");
 				}
 				else
 				{
 					XmlConfigurator.Configure();
-					FileLog.fnLogToFile("Syslog Initialized", 4, false, false, "");
+					FileLog.fnLogToFile("Syslog Initialized", 4, "");
 				}
 			}
 			else

@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Backend.Tests
+{
+    /// <summary>Folders under /tmp/backend-tests, the root that tests/App.config points at.</summary>
+    internal static class TestPaths
+    {
+        public const string Root = "/tmp/backend-tests";
+        public const string ApplianceFolder = Root + "/appliance";
+        public const string LogFile = Root + "/logs/backend.log";
+        public const string WorkFolder = Root + "/work";
+
+        /// <summary>An empty folder of that name under the root.</summary>
+        public static string NewFolder(string strName)
+        {
+            string strPath = Path.Combine(Root, strName);
+            if (Directory.Exists(strPath))
+                Directory.Delete(strPath, true);
+            Directory.CreateDirectory(strPath);
+            return strPath;
+        }
+
+        /// <summary>Waits up to ten seconds for a file to hold the text (some writers log on another thread).</summary>
+        public static bool WaitForText(string strFile, string strText)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    if (File.Exists(strFile) && File.ReadAllText(strFile).Contains(strText))
+                        return true;
+                }
+                catch (IOException)
+                {
+                }
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+    }
+}
