@@ -44,3 +44,30 @@ namespace Backend.Tests
         }
     }
 }
+
+namespace Backend.Tests
+{
+    /// <summary>The test database named by tests/App.config.</summary>
+    internal static class TestDb
+    {
+        public static MySql.Data.MySqlClient.MySqlConnection Open(string strName = "quatefentransactiondb")
+        {
+            var objConnection = new MySql.Data.MySqlClient.MySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString(strName));
+            objConnection.Open();
+            return objConnection;
+        }
+
+        /// <summary>Runs SQL with @p0, @p1, ... bound to the values; returns the last insert id.</summary>
+        public static long Execute(string strSql, params object[] arrValues)
+        {
+            using (var objConnection = Open())
+            using (var objCommand = new MySql.Data.MySqlClient.MySqlCommand(strSql, objConnection))
+            {
+                for (int i = 0; i < arrValues.Length; i++)
+                    objCommand.Parameters.AddWithValue("@p" + i, arrValues[i]);
+                objCommand.ExecuteNonQuery();
+                return objCommand.LastInsertedId;
+            }
+        }
+    }
+}

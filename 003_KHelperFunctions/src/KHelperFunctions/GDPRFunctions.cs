@@ -1429,9 +1429,7 @@ namespace KHelperFunctions
                             foreach (XmlNode updatenode in xmlNodeList)
                             {
                                 XmlNode updatenodechild = updatenode.SelectSingleNode("name");
-                                // This compares each record's name with emailid. A record is
-                                // refused only when its name equals the subject's email.
-                                if (updatenodechild != null && updatenodechild.InnerText.Equals(emailid, StringComparison.OrdinalIgnoreCase))
+                                if (updatenodechild != null && updatenodechild.InnerText.Equals(name, StringComparison.OrdinalIgnoreCase))
                                 {
                                     strerror = "File already Exists";
                                     return result;
@@ -2048,10 +2046,7 @@ namespace KHelperFunctions
                             foreach (XmlNode updatenode in xmlNodeList)
                             {
                                 XmlNode updatenodechild = updatenode.SelectSingleNode("companyname");
-                                // The duplicate check compares each companyname with emailid, not
-                                // with name or companyurl. Adding the same company twice is
-                                // therefore not blocked by this check.
-                                if (updatenodechild != null && updatenodechild.InnerText.Equals(emailid, StringComparison.OrdinalIgnoreCase))
+                                if (updatenodechild != null && updatenodechild.InnerText.Equals(name, StringComparison.OrdinalIgnoreCase))
                                 {
                                     strerror = "company already Exists";
                                     return result;
