@@ -310,6 +310,7 @@ namespace KHelperFunctions
         public DBKeyManager()
 		{
 			m_strError = "";
+            m_strConnectionString = ConfigReader.ConfigReader.fnReadConnectionString("quatefentransactiondb");
             m_strKeyBasePath = ConfigReader.ConfigReader.fnReadWebConfigData("keysbasefolder", "");
             m_strKeyBasePath = m_strKeyBasePath.ToLower();
             if (!m_strKeyBasePath.EndsWith("\\"))
@@ -511,8 +512,6 @@ namespace KHelperFunctions
 			m_strError = "";
 			try
 			{
-				// The connection string is never set in the shown code, so opening fails and the
-				// method returns false.
 				using (MySqlConnection objConnection = new MySqlConnection(m_strConnectionString))
 				{
 					objConnection.Open();

@@ -1,0 +1,10 @@
+-- Users' keys (main database) and key files (transaction database).
+CREATE TABLE IF NOT EXISTS keysdata (
+    keys_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    email VARCHAR(255) NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS keyfiles (
+    keyfiles_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    email VARCHAR(255) NOT NULL
+);
