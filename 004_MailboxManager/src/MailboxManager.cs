@@ -11,6 +11,7 @@ using GartaviaShareCommon.AmazonS3;
 using GXK;
 using System.Runtime.Serialization.Formatters.Binary;
 using DaldeRen;
+using Constants = KSecure.Constants;
 
 namespace MailboxManager
 {
@@ -496,7 +497,7 @@ namespace MailboxManager
                     {
                         var bytesEncyptedData = ReadAllBytes(strPath, strDataPath, strEmail);
                         byte[] arrJsonBytes = null;
-                        SymmIOS.Decrypt(bytesEncyptedData, Constants.IOSEXCHANGE, ref arrJsonBytes);
+                        SymmIOS.Decrypt(bytesEncyptedData, Constants.IOSEXCHANGE, out arrJsonBytes);
                         if (arrJsonBytes != null && arrJsonBytes.Length > 0)
                         {
                             lstEmails = (List<string>)MailboxManager.fnDeSearaliseFromByteArray(arrJsonBytes);
@@ -560,7 +561,7 @@ namespace MailboxManager
                     var lstEmails = new List<string>();
                     var bytesEncyptedData = ReadAllBytes(strPath, strDataPath, strEmail);
                     byte[] arrJsonBytes = null;
-                    SymmIOS.Decrypt(bytesEncyptedData, Constants.IOSEXCHANGE, ref arrJsonBytes);
+                    SymmIOS.Decrypt(bytesEncyptedData, Constants.IOSEXCHANGE, out arrJsonBytes);
                     if (arrJsonBytes != null && arrJsonBytes.Length > 0)
                     {
                         lstEmails = (List<string>)MailboxManager.fnDeSearaliseFromByteArray(arrJsonBytes);
@@ -600,7 +601,7 @@ namespace MailboxManager
                     string strData = ReadAllText(strInboxPath, strDataPath, strEmail);
                     
                     string strUnencryptedData = "";
-                    SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, ref strUnencryptedData);
+                    SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, out strUnencryptedData);
 
                     lstItems = new List<GWAEntry>();
                     XmlDocument xmlDoc = null;
@@ -693,7 +694,7 @@ namespace MailboxManager
                 {
                     string strData = ReadAllText(strSentItemsPath, strDataPath, strEmail);
                     string strUnencryptedData = "";
-                    SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, ref strUnencryptedData);
+                    SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, out strUnencryptedData);
                     lstItems = new List<GWAEntry>();
                     XmlDocument xmlDoc = null;
                     xmlDoc = new XmlDocument();
@@ -1467,7 +1468,7 @@ namespace MailboxManager
                 {
                     string strData = File.ReadAllText(strSentItemsPath);
                     string strUnencryptedData = "";
-                    SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, ref strUnencryptedData);
+                    SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, out strUnencryptedData);
                     lstItems = new List<GWAEntry>();
                     XmlDocument xmlDoc = null;
                     xmlDoc = new XmlDocument();
@@ -1597,7 +1598,7 @@ namespace MailboxManager
                 {
                     string strData = ReadAllText(strSentItemsPath, strDataPath, strEmail);
                     string strUnencryptedData = "";
-                    SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, ref strUnencryptedData);
+                    SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, out strUnencryptedData);
                     lstItems = new List<ADDEntry>();
                     XmlDocument xmlDoc = null;
                     xmlDoc = new XmlDocument();
@@ -1663,7 +1664,7 @@ namespace MailboxManager
                 {
                     string strData = File.ReadAllText(strSentItemsPath);
                     string strUnencryptedData = "";
-                    SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, ref strUnencryptedData);
+                    SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, out strUnencryptedData);
                     lstItems = new List<GWAEntry>();
                     XmlDocument xmlDoc = null;
                     xmlDoc = new XmlDocument();
