@@ -71,3 +71,31 @@ namespace Backend.Tests
         }
     }
 }
+
+namespace Backend.Tests
+{
+    /// <summary>The messages the SMS stand-in recorded (tests/App.config "smsfolder").</summary>
+    internal static class TestSms
+    {
+        public const string File = TestPaths.Root + "/sms/sms.txt";
+
+        public static void Clear()
+        {
+            if (System.IO.File.Exists(File))
+                System.IO.File.Delete(File);
+        }
+
+        /// <summary>The last recorded line as number, platform and text.</summary>
+        public static string[] Last()
+        {
+            string[] arrLines = System.IO.File.ReadAllLines(File);
+            return arrLines[arrLines.Length - 1].Split('\t');
+        }
+
+        /// <summary>The six-digit code in the last recorded text.</summary>
+        public static string LastCode()
+        {
+            return System.Text.RegularExpressions.Regex.Match(Last()[2], @"\b\d{6}\b").Value;
+        }
+    }
+}

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Xml;
 using System.IO;
 using DaldeRen;
+using Constants = KSecure.Constants;
 
 namespace KHelperFunctions
 {
