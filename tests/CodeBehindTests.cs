@@ -9,7 +9,7 @@ namespace Backend.Tests
         [Fact]
         public void ConfigurationValueComesFromTheHostConfig()
         {
-            Assert.Equal("http://127.0.0.1:9/", CodeBehind.fnGetConfigurationValueFor("gwp_url", "fallback"));
+            Assert.Equal("http://127.0.0.1:18081/", CodeBehind.fnGetConfigurationValueFor("gwp_url", "fallback"));
             Assert.Equal("", CodeBehind.fnGetConfigurationValueFor("no_such_key", "fallback"));
         }
 

@@ -99,3 +99,34 @@ namespace Backend.Tests
         }
     }
 }
+
+namespace Backend.Tests
+{
+    /// <summary>Runs a static method in a new application domain whose configuration is the test
+    /// configuration with one appSetting changed, as a host program with other settings would.</summary>
+    internal static class TestDomain
+    {
+        public static object Run(string strKey, string strValue, System.CrossAppDomainDelegate fnWork)
+        {
+            string strConfig = System.AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            var objDoc = new System.Xml.XmlDocument();
+            objDoc.Load(strConfig);
+            ((System.Xml.XmlElement)objDoc.SelectSingleNode("/configuration/appSettings/add[@key='" + strKey + "']")).SetAttribute("value", strValue);
+            string strChanged = System.IO.Path.Combine(TestPaths.Root, "changed-" + strKey + ".config");
+            System.IO.Directory.CreateDirectory(TestPaths.Root);
+            objDoc.Save(strChanged);
+
+            var objSetup = new System.AppDomainSetup { ApplicationBase = System.AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = strChanged };
+            System.AppDomain objDomain = System.AppDomain.CreateDomain("changed-" + strKey, null, objSetup);
+            try
+            {
+                objDomain.DoCallBack(fnWork);
+                return objDomain.GetData("result");
+            }
+            finally
+            {
+                System.AppDomain.Unload(objDomain);
+            }
+        }
+    }
+}
