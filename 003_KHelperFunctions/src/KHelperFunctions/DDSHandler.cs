@@ -2212,7 +2212,7 @@ namespace KHelperFunctions
                                 mySqlCommand.Parameters.AddWithValue("@declinedreason", obj.DeclineReason);
                                 if (string.IsNullOrEmpty(obj.SignDateTime))
                                 {
-                                    mySqlCommand.Parameters.AddWithValue("@signdatetime", null);
+                                    mySqlCommand.Parameters.AddWithValue("@signdatetime", DBNull.Value);
                                 }
                                 else
                                 {
@@ -2361,15 +2361,12 @@ namespace KHelperFunctions
 
                 strSqlitePath = Path.Combine(dbFolder, "quatefen_dds.sqlite");
 
-                // Every call with an existing file opens an extra connection to check the schema,
-                // so each fnConnectToDatabase pays for up to six sqlite_master lookups.
-                if (File.Exists(strSqlitePath))
+                // Every call opens an extra connection, which creates a missing file, to check the
+                // schema, so each fnConnectToDatabase pays for up to six sqlite_master lookups.
+                using (SqliteConnection dbConnection = new SqliteConnection("Data Source=" + strSqlitePath))
                 {
-                    using (SqliteConnection dbConnection = new SqliteConnection("Data Source=" + strSqlitePath))
-                    {
-                        dbConnection.Open();
-                        fnCreateTablesIfMissing(dbConnection);
-                    }
+                    dbConnection.Open();
+                    fnCreateTablesIfMissing(dbConnection);
                 }
             }
             catch (Exception ex)
@@ -2414,7 +2411,7 @@ namespace KHelperFunctions
                                 @"    'created_by' TEXT COLLATE NOCASE," +//5
                                 @"    'created' DateTime," +//6
                                 @"    'modified' DateTime," +//7
-                                @"    'is_deleted' INTEGER," +//8            
+                                @"    'is_deleted' INTEGER DEFAULT 0," +//8            
                                 @"    PRIMARY KEY('ddstemplate_id' AUTOINCREMENT)" +
                             @");", dbConnection))
                     {
@@ -2438,9 +2435,6 @@ namespace KHelperFunctions
                 }
                 if (!bExists)
                 {
-                    // This definition has no supporting_document or allowsupportingdocdownload
-                    // column, yet both are inserted and read elsewhere. Those statements need the
-                    // columns to exist in the file.
                     using (SqliteCommand cmd = new SqliteCommand(
                                 @"" +
                                 @"CREATE TABLE 'dds_created_metadata'(" +
@@ -2466,6 +2460,8 @@ namespace KHelperFunctions
                                 @"    'merged_file_info' TEXT COLLATE NOCASE," +
                                 @"    'created_on_newux' TEXT COLLATE NOCASE," +
                                 @"    'metadata_info' TEXT COLLATE NOCASE," +
+                                @"    'supporting_document' TEXT COLLATE NOCASE," +
+                                @"    'allowsupportingdocdownload' INTEGER," +
                                 @"    'modified' DateTime DEFAULT current_timestamp," +
                                 @"    PRIMARY KEY('dds_created_metadata_id' AUTOINCREMENT)" +
                             @");", dbConnection))
