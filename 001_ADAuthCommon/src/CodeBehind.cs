@@ -266,7 +266,7 @@ namespace ADAuth.Common
                         // back to the configuration file. An empty list is returned in that case.
                         if (string.IsNullOrEmpty(strIPRanges))
                         {
-                            objConfigMgr.fnSetValue("ipranges", "rangelist", "", "");
+                            objConfigMgr.fnSetValue("", "ipranges", "rangelist", "");
                             objConfigMgr.fnUpdate();
                         }
                     }
