@@ -1,5 +1,5 @@
-// Stand-in for the outside GalaxkeyCore logger: appends one line a message to a file and rolls the
-// file over to numbered backups (.1 newest) once it reaches FileSizeInKb.
+// Stand-in for the outside GalaxkeyCore logger: appends each message to a file and rolls the file
+// over to numbered backups (.1 newest) once it reaches FileSizeInKb.
 using System;
 using System.IO;
 
@@ -18,15 +18,19 @@ namespace GalaxkeyCore
 
         public void fnLogMsg(string strMessage, int nSeverity)
         {
-            fnWrite(strMessage, nSeverity);
+            fnWrite(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + nSeverity + "] " + strMessage + Environment.NewLine);
         }
 
-        public void fnLogForLockChat(string strMessage, int nSeverity, bool bAddTime)
+        /// <summary>Without bAddTimestamp the message is written as given (it carries its own time and line end).</summary>
+        public void fnLogForLockChat(string strMessage, int nSeverity, bool bAddTimestamp)
         {
-            fnWrite(strMessage, nSeverity);
+            if (bAddTimestamp)
+                fnLogMsg(strMessage, nSeverity);
+            else
+                fnWrite(strMessage);
         }
 
-        private void fnWrite(string strMessage, int nSeverity)
+        private void fnWrite(string strLine)
         {
             lock (typeof(KEventLogger))
             {
@@ -44,7 +48,7 @@ namespace GalaxkeyCore
                     else
                         File.Delete(m_strFile);
                 }
-                File.AppendAllText(m_strFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + nSeverity + "] " + strMessage + Environment.NewLine);
+                File.AppendAllText(m_strFile, strLine);
             }
         }
     }

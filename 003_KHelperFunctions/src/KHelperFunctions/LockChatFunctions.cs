@@ -22,6 +22,7 @@ using System.Net.Http;
 using System.Text;
 using System.Security.Claims;
 using System.Data;
+using GalaxkeyCore;
 
 namespace KHelperFunctions
 {
@@ -1194,7 +1195,7 @@ namespace KHelperFunctions
 
 		public static string fnGenerateJidFromEmail(string strEmail)
 		{
-			return strEmail.Replace("@", "_").Replace(" ", "\\20").Replace("\"", "\\22").Replace("&", "\\26").Replace("'", "\\27").Replace("/", "\\2f").Replace(":", "\\3a").Replace("<", "\\3c").Replace(">", "\\3e").Replace("\\", "\\5c");
+			return strEmail.Replace("\\", "\\5c").Replace("@", "_").Replace(" ", "\\20").Replace("\"", "\\22").Replace("&", "\\26").Replace("'", "\\27").Replace("/", "\\2f").Replace(":", "\\3a").Replace("<", "\\3c").Replace(">", "\\3e");
 		}
 
 		public static string fnGetParameterSingleValue(XmlNode xmlNodeOriginal, string strXPath, string strKeyToDecrypt = "", bool bIsValueXML = false, bool bTrim = true, bool nUnnormalise = true)
