@@ -12,7 +12,7 @@ namespace Backend.Tests
     internal static class LockChatSetup
     {
         public const string GssFolder = TestPaths.Root + "/lcgss";
-        public const string RestBase = "127.0.0.1:19091/plugins/restapi/v1/";
+        public const string RestBase = "localhost:19091/plugins/restapi/v1/";
 
         public static void WriteConfig()
         {

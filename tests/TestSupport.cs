@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -55,6 +56,28 @@ namespace Backend.Tests
             var objConnection = new MySql.Data.MySqlClient.MySqlConnection(ConfigReader.ConfigReader.fnReadConnectionString(strName));
             objConnection.Open();
             return objConnection;
+        }
+
+        /// <summary>The first column of the first row of a query with @p0, @p1, ... bound to the values.</summary>
+        public static object Scalar(string strSql, params object[] arrValues)
+        {
+            return Column(strSql, arrValues).FirstOrDefault();
+        }
+
+        /// <summary>The first column of every row of a query with @p0, @p1, ... bound to the values.</summary>
+        public static object[] Column(string strSql, params object[] arrValues)
+        {
+            using (var objConnection = Open())
+            using (var objCommand = new MySql.Data.MySqlClient.MySqlCommand(strSql, objConnection))
+            {
+                for (int i = 0; i < arrValues.Length; i++)
+                    objCommand.Parameters.AddWithValue("@p" + i, arrValues[i]);
+                var lstValues = new System.Collections.Generic.List<object>();
+                using (var objReader = objCommand.ExecuteReader())
+                    while (objReader.Read())
+                        lstValues.Add(objReader.GetValue(0));
+                return lstValues.ToArray();
+            }
         }
 
         /// <summary>Runs SQL with @p0, @p1, ... bound to the values; returns the last insert id.</summary>

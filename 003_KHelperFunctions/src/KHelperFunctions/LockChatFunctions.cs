@@ -2293,7 +2293,7 @@ namespace KHelperFunctions
 			{
 				string strUrl = "https://" + chatDetails.RestAPIURL + "chatrooms/" + strJID.ToLower();
 				fnLog(LockChatLogMessage.InfoWithMessage("Calling rest api to get group information as XML, URL : " + strUrl, ""), strLogFile);
-				if (!fnCallRESTAPI(strUrl, chatDetails.AdminUsername, chatDetails.AdminChatPassword, "", HttpMethod.Get.Method, "", ref strGroupXML, "application/xml") && strGroupXML.IndexOf("NOT FOUND", StringComparison.OrdinalIgnoreCase) == -1)
+				if (!fnCallRESTAPI(strUrl, chatDetails.AdminUsername, chatDetails.AdminChatPassword, "", HttpMethod.Get.Method, "", ref strGroupXML, "application/xml") && strGroupXML.IndexOf("NotFound", StringComparison.OrdinalIgnoreCase) == -1)
 				{
 					fnCallRESTAPI(strUrl, chatDetails.AdminUsername, chatDetails.AdminChatPassword, "", HttpMethod.Get.Method, "", ref strGroupXML, "application/xml");
 				}
@@ -2444,7 +2444,7 @@ namespace KHelperFunctions
 							};
 							string strResult = "";
 							bSuccess = fnCallRESTAPI($"https://{strRestURL}users/{strUserJID}", strAdminUserJID, strAdminUserPassword, "", HttpMethod.Put.ToString(), joUpdateUserData.ToString(), ref strResult, "");
-							if (!bSuccess && strResult.IndexOf("NOT FOUND", StringComparison.OrdinalIgnoreCase) != -1)
+							if (!bSuccess && strResult.IndexOf("NotFound", StringComparison.OrdinalIgnoreCase) != -1)
 							{
 								joUpdateUserData = new JObject
 								{
@@ -2616,14 +2616,6 @@ namespace KHelperFunctions
 				{
 					httpWebRequest.ContentType = strAccept;
 				}
-				if (!string.IsNullOrEmpty(strData))
-				{
-					using (var streamWriter = httpWebRequest.GetRequestStream())
-					{
-						byte[] arrData = Encoding.UTF8.GetBytes(strData);
-						streamWriter.Write(arrData, 0, arrData.Length);
-					}
-				}
 
 				if (!string.IsNullOrEmpty(strUsername) && !string.IsNullOrEmpty(strPWD))
 				{
@@ -2645,6 +2637,14 @@ namespace KHelperFunctions
 				if (bUsingProxy)
 				{
 					httpWebRequest.Proxy = proxy;
+				}
+				if (!string.IsNullOrEmpty(strData))
+				{
+					using (var streamWriter = httpWebRequest.GetRequestStream())
+					{
+						byte[] arrData = Encoding.UTF8.GetBytes(strData);
+						streamWriter.Write(arrData, 0, arrData.Length);
+					}
 				}
 				try
 				{
