@@ -19,17 +19,6 @@ namespace Backend.Tests
             LockChatSetup.WriteConfig();
         }
 
-        private static object fnScalar(string strSql, params object[] arrValues)
-        {
-            using (MySqlConnection objConnection = TestDb.Open())
-            using (MySqlCommand objCommand = new MySqlCommand(strSql, objConnection))
-            {
-                for (int i = 0; i < arrValues.Length; i++)
-                    objCommand.Parameters.AddWithValue("@p" + i, arrValues[i]);
-                return objCommand.ExecuteScalar();
-            }
-        }
-
         [Fact]
         public void ConfigAndConnectionsComeFromTheApplianceConfig()
         {
@@ -73,7 +62,7 @@ namespace Backend.Tests
             Assert.False(LockChatFunctions.fnVerifyAPIToken("device-1", "token.user@example.com"));
             Assert.True(LockChatFunctions.fnGenerateAPIToken("Device-1", "Token.User@example.com"));
             Assert.True(LockChatFunctions.fnGenerateAPIToken("device-1", "token.user@example.com"));
-            Assert.Equal(1L, Convert.ToInt64(fnScalar("SELECT count(*) FROM api_token WHERE device_id_hash=@p0", KSecure.SimpleHash.ComputeHash("device-1_token.user@example.com", "SHA512", false))));
+            Assert.Equal(1L, Convert.ToInt64(TestDb.Scalar("SELECT count(*) FROM api_token WHERE device_id_hash=@p0", KSecure.SimpleHash.ComputeHash("device-1_token.user@example.com", "SHA512", false))));
             Assert.True(LockChatFunctions.fnVerifyAPIToken("DEVICE-1", "token.user@example.com"));
             Assert.False(LockChatFunctions.fnVerifyAPIToken("device-2", "token.user@example.com"));
             Assert.True(LockChatFunctions.fnDeleteAPIToken("device-1", "token.user@example.com"));
@@ -233,7 +222,7 @@ namespace Backend.Tests
                 LockChatFunctions.fnGetRecordedMessagesForPlayback(fnReviewRequest("sess-q", "rev-q", objKeys), objConnection, "");
                 Assert.True(LockChatFunctions.fnDeleteReviewContactsForSession("sess-q", objConnection));
                 Assert.True(LockChatFunctions.fnDeleteReviewMessagesForSession("sess-q", objConnection));
-                Assert.Equal(0L, Convert.ToInt64(fnScalar("SELECT count(*) FROM review_recorded_messages")));
+                Assert.Equal(0L, Convert.ToInt64(TestDb.Scalar("SELECT count(*) FROM review_recorded_messages")));
             }
         }
 
@@ -290,11 +279,11 @@ namespace Backend.Tests
                 LockChatPacket objPacket = new LockChatPacket { JidTo = "bob", JidFrom = "ann", MessageSize = 42, Stanza = "<message/>", MessageId = "off-1" };
                 Assert.True(LockChatFunctions.fnInsertIntoOfflineLC(objPacket, objConnection, ""));
             }
-            Assert.Equal("abuser@example.com", fnScalar("SELECT reported_id FROM reports WHERE reported_by='reporter@example.com'"));
-            Assert.Equal(1L, Convert.ToInt64(fnScalar("SELECT count(*) FROM push_notification_device_keys WHERE device_key='key-123'")));
-            Assert.Equal("second@example.com", fnScalar("SELECT email_id FROM push_notification_device_keys WHERE device_key='key-123'"));
-            Assert.Equal("avatar-gxk", fnScalar("SELECT group_avatar_gxk FROM lockchat_group_data WHERE group_jid='grp1@conference.chat.test.local'"));
-            Assert.Equal(42, Convert.ToInt32(fnScalar("SELECT message_size FROM offline_lc WHERE message_id='off-1'")));
+            Assert.Equal("abuser@example.com", TestDb.Scalar("SELECT reported_id FROM reports WHERE reported_by='reporter@example.com'"));
+            Assert.Equal(1L, Convert.ToInt64(TestDb.Scalar("SELECT count(*) FROM push_notification_device_keys WHERE device_key='key-123'")));
+            Assert.Equal("second@example.com", TestDb.Scalar("SELECT email_id FROM push_notification_device_keys WHERE device_key='key-123'"));
+            Assert.Equal("avatar-gxk", TestDb.Scalar("SELECT group_avatar_gxk FROM lockchat_group_data WHERE group_jid='grp1@conference.chat.test.local'"));
+            Assert.Equal(42, Convert.ToInt32(TestDb.Scalar("SELECT message_size FROM offline_lc WHERE message_id='off-1'")));
         }
 
         private static LockChatTask fnLastTask(MySqlConnection objConnection, string strOwner)
@@ -314,14 +303,14 @@ namespace Backend.Tests
             using (MySqlConnection objConnection = LockChatFunctions.fnConnectToDatabase())
             {
                 Assert.True(LockChatFunctions.fnAddNewLockChatTask(new LockChatTask(LockChatTaskType.CREATE_GROUP, "tasks@example.com", "iOS", "127.0.0.1", "<group>1</group>", "grp-9"), objConnection, true));
-                Assert.DoesNotContain("<group>", (string)fnScalar("SELECT task_data FROM lockchat_tasks WHERE owner='tasks@example.com'"));
+                Assert.DoesNotContain("<group>", (string)TestDb.Scalar("SELECT task_data FROM lockchat_tasks WHERE owner='tasks@example.com'"));
                 LockChatTask objFirst = fnLastTask(objConnection, "tasks@example.com");
                 Assert.Equal("<group>1</group>", objFirst.TaskData);
                 Assert.Equal(LockChatTaskStatus.NEW_TASK, objFirst.TaskStatus);
 
                 Assert.True(LockChatFunctions.fnAddNewLockChatTask(new LockChatTask(LockChatTaskType.ADD_MEMBERS, "tasks@example.com", "iOS", "127.0.0.1", "<members/>", "grp-9"), objConnection, false));
                 LockChatTask objSecond = fnLastTask(objConnection, "tasks@example.com");
-                Assert.Equal("<members/>", (string)fnScalar("SELECT task_data FROM lockchat_tasks WHERE lc_task_id=@p0", objSecond.TaskID));
+                Assert.Equal("<members/>", (string)TestDb.Scalar("SELECT task_data FROM lockchat_tasks WHERE lc_task_id=@p0", objSecond.TaskID));
                 Assert.Equal(objFirst.TaskID, objSecond.GetPreviousTaskIfAny(objConnection).TaskID);
                 Assert.Null(objFirst.GetPreviousTaskIfAny(objConnection));
 

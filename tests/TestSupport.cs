@@ -68,10 +68,8 @@ namespace Backend.Tests
         public static object[] Column(string strSql, params object[] arrValues)
         {
             using (var objConnection = Open())
-            using (var objCommand = new MySql.Data.MySqlClient.MySqlCommand(strSql, objConnection))
+            using (var objCommand = fnCommand(objConnection, strSql, arrValues))
             {
-                for (int i = 0; i < arrValues.Length; i++)
-                    objCommand.Parameters.AddWithValue("@p" + i, arrValues[i]);
                 var lstValues = new System.Collections.Generic.List<object>();
                 using (var objReader = objCommand.ExecuteReader())
                     while (objReader.Read())
@@ -84,13 +82,19 @@ namespace Backend.Tests
         public static long Execute(string strSql, params object[] arrValues)
         {
             using (var objConnection = Open())
-            using (var objCommand = new MySql.Data.MySqlClient.MySqlCommand(strSql, objConnection))
+            using (var objCommand = fnCommand(objConnection, strSql, arrValues))
             {
-                for (int i = 0; i < arrValues.Length; i++)
-                    objCommand.Parameters.AddWithValue("@p" + i, arrValues[i]);
                 objCommand.ExecuteNonQuery();
                 return objCommand.LastInsertedId;
             }
+        }
+
+        private static MySql.Data.MySqlClient.MySqlCommand fnCommand(MySql.Data.MySqlClient.MySqlConnection objConnection, string strSql, object[] arrValues)
+        {
+            var objCommand = new MySql.Data.MySqlClient.MySqlCommand(strSql, objConnection);
+            for (int i = 0; i < arrValues.Length; i++)
+                objCommand.Parameters.AddWithValue("@p" + i, arrValues[i]);
+            return objCommand;
         }
     }
 }
