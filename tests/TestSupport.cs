@@ -144,16 +144,11 @@ namespace Backend.Tests
             objDoc.Save(strChanged);
 
             var objSetup = new System.AppDomainSetup { ApplicationBase = System.AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = strChanged };
+            // Not unloaded: under Mono an unload waits forever on a web call that the code's
+            // background exception report may still have in flight in that domain.
             System.AppDomain objDomain = System.AppDomain.CreateDomain("changed-" + strKey, null, objSetup);
-            try
-            {
-                objDomain.DoCallBack(fnWork);
-                return objDomain.GetData("result");
-            }
-            finally
-            {
-                System.AppDomain.Unload(objDomain);
-            }
+            objDomain.DoCallBack(fnWork);
+            return objDomain.GetData("result");
         }
     }
 }
