@@ -8,8 +8,8 @@ namespace Google.Authenticator
 {
     public class TwoFactorAuthenticator
     {
-        /// <summary>Steps of clock drift accepted either side of now.</summary>
-        private const int DriftSteps = 2;
+        /// <summary>Steps accepted either side of now: the 5 minutes the code's SMS text promises.</summary>
+        private const int DriftSteps = 10;
 
         private static Totp fnTotp(string strSecret, bool bSecretIsBase32)
         {

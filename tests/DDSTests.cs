@@ -187,7 +187,7 @@ namespace Backend.Tests
             File.WriteAllText(strFile, KSecure.SymmIOS.Encrypt(strXml, KSecure.Constants.IOSEXCHANGE));
 
             DDSHandler objHandler = new DDSHandler();
-            objHandler.fnMigrateMetaDataToDb(strFile, strBase);
+            Assert.True(objHandler.fnMigrateMetaDataToDb(strFile, strBase));
             SecureSignDocument objRead = objHandler.fnGetDocumentWithReferenceNo("M-1", out string strError, strBase);
             Assert.Equal("Old contract", objRead.document_subject);
             Assert.Equal("In Progress", objRead.document_status);

@@ -89,10 +89,13 @@ namespace Backend.Tests
             File.WriteAllText(Path.Combine(strFolder, "ann_DECRYPT_2024_01_02_03_04_04.txt"), "");
             File.WriteAllText(Path.Combine(strFolder, "bob_DECRYPT_2025_01_01_00_00_00.txt"), "");
             File.WriteAllText(Path.Combine(strFolder, "ann_DECRYPT_2026_01_01.txt"), "");
+            File.WriteAllText(Path.Combine(strFolder, "frank-o_DECRYPT_2025_01_01_00_00_00.txt"), "");
+            File.WriteAllText(Path.Combine(strFolder, "frank.o_DECRYPT_2024_01_01_00_00_00.txt"), "");
 
             DBKeyManager objKeys = new DBKeyManager();
             Assert.Equal(Path.Combine(strFolder, "ann_DECRYPT_2024_01_02_03_04_05.txt"), objKeys.LatestFile("ANN", strFolder));
             Assert.Equal("", objKeys.LatestFile("carl", strFolder));
+            Assert.Equal(Path.Combine(strFolder, "frank.o_DECRYPT_2024_01_01_00_00_00.txt"), objKeys.LatestFile("frank.o", strFolder));
         }
 
         [Fact]

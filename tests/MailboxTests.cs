@@ -80,7 +80,7 @@ namespace Backend.Tests
             Mailbox objMailbox = new Mailbox();
             using (var objMailDb = TestDb.Open())
             using (var objMainDb = TestDb.Open())
-                Assert.True(objMailbox.writeGWAEntryWithHybridCheck(fnEntry("ann@local.example", "eve@hybrid.example;fay@local.example", "h1", 7), strRoot, objMailDb, objMainDb), objMailbox.strError);
+                Assert.True(objMailbox.writeGWAEntryWithHybridCheck(fnEntry("ann@local.example", "eve@hybrid.example;fay@local.example", "h1", 7, "Contrat signé – Q3"), strRoot, objMailDb, objMainDb), objMailbox.strError);
 
             Assert.Equal("h1", objMailbox.readInbox("fay@local.example", strRoot).Single().gxkid);
             Assert.Empty(objMailbox.readInbox("eve@hybrid.example", strRoot));
@@ -90,8 +90,9 @@ namespace Backend.Tests
                 var objReader = new MySql.Data.MySqlClient.MySqlCommand("SELECT gwaentry, email, status, hybrid_point_url FROM domain_uploads WHERE domain='hybrid.example'", objConnection).ExecuteReader();
                 Assert.True(objReader.Read());
                 GWAEntry objQueued = new GWAEntry();
-                objQueued.setXML(KHelper.fnConvertFromBase64(objReader.GetString(0)));
+                objQueued.setXML(KHelper.fnConvertFromBase64ForUTF8(objReader.GetString(0)));
                 Assert.Equal("h1", objQueued.gxkid);
+                Assert.Equal("Contrat signé – Q3", objQueued.Subject);
                 Assert.Equal("eve@hybrid.example", objReader.GetString(1));
                 Assert.Equal(0, objReader.GetInt32(2));
                 Assert.Equal("https://hybrid.example/point", objReader.GetString(3));
@@ -118,6 +119,8 @@ namespace Backend.Tests
 
             objMailbox.fnSetEmailUnRead("bob@example.com", strRoot, "r1");
             Assert.Equal(2, objMailbox.fnGetStatistics("bob@example.com", strRoot).nNewInboxEmails);
+            Assert.False(objMailbox.readInbox("bob@example.com", strRoot).Single(e => e.gxkid == "r1").bRead);
+            objMailbox.writeGWAEntry(fnEntry("ann@example.com", "bob@example.com", "r3", 3), strRoot);
             Assert.False(objMailbox.readInbox("bob@example.com", strRoot).Single(e => e.gxkid == "r1").bRead);
 
             objMailbox.fnSetEmailNotified("bob@example.com", strRoot, "r2");
@@ -162,12 +165,15 @@ namespace Backend.Tests
         {
             string strRoot = TestPaths.NewFolder("mailbox-gdpr");
             Mailbox objMailbox = new Mailbox();
+            objMailbox.writeGWAEntry(fnEntry("ann@example.com", "bob@example.com", "s1", 1), strRoot);
+            objMailbox.writeGWAEntry(fnEntry("ann@example.com", "bob@example.com", "s2", 2), strRoot);
             Assert.True(objMailbox.writeGWAEntryOnGDPR("ann@example.com", "subject@example.com", fnEntry("ann@example.com", "subject@example.com", "d1", 1), strRoot));
             Assert.True(objMailbox.writeGWAEntryOnGDPR("ann@example.com", "subject@example.com", fnEntry("ann@example.com", "subject@example.com", "d2", 2), strRoot));
             Assert.True(objMailbox.writeGWAEntryOnGDPR("ann@example.com", "subject@example.com", fnEntry("ann@example.com", "subject@example.com", "d2", 2), strRoot));
             Assert.Equal(new List<string> { "d2", "d1" }, fnIds(objMailbox.readGDPRItems("subject@example.com", strRoot)));
             Assert.Equal(new List<string> { "d2", "d1" }, fnIds(objMailbox.readGDPREmail("subject@example.com", strRoot)));
             Assert.Empty(objMailbox.readGDPREmail("other@example.com", strRoot));
+            Assert.Equal(2, objMailbox.fnGetStatistics("ann@example.com", strRoot).nTotalSentItemsEmails);
         }
 
         [Fact]

@@ -33,7 +33,6 @@ namespace MailboxManager
             EntryXml.fnAdd(objEntry, "datecreated", XmlConvert.ToString(DateCreated, XmlDateTimeSerializationMode.RoundtripKind));
             EntryXml.fnAdd(objEntry, "path", strPath);
             EntryXml.fnAdd(objEntry, "type", strType);
-            EntryXml.fnAdd(objEntry, "read", bRead.ToString());
             EntryXml.fnAdd(objEntry, "revoked", bRevoked.ToString());
             EntryXml.fnAdd(objEntry, "yotiverificationneeded", bYotiVerificationNeeded.ToString());
             EntryXml.fnAdd(objEntry, "receiptid", strReceiptID);
@@ -50,7 +49,6 @@ namespace MailboxManager
             DateCreated = EntryXml.fnGetDate(objEntry);
             strPath = EntryXml.fnGet(objEntry, "path");
             strType = EntryXml.fnGet(objEntry, "type");
-            bRead = EntryXml.fnGet(objEntry, "read") == bool.TrueString;
             bRevoked = EntryXml.fnGet(objEntry, "revoked") == bool.TrueString;
             bYotiVerificationNeeded = EntryXml.fnGet(objEntry, "yotiverificationneeded") == bool.TrueString;
             strReceiptID = EntryXml.fnGet(objEntry, "receiptid");

@@ -779,13 +779,11 @@ namespace MailboxManager
                         WriteAllText(strPath, rootpath, strEmail, strEncryptedXML);
                     }
                 }
-                // Any file whose path does not contain "inbox.dat" updates the sent-items
-                // statistics, and that includes email.dat.
                 if (strPath.Contains("inbox.dat"))
                 {
                     this.fnUpdateInboxStatistics(strPath, lstEntries);
                 }
-                else
+                else if (strPath.Contains("sent.dat"))
                 {
                     this.fnUpdateSentItemStatistics(strPath, lstEntries);
                 }

@@ -2114,6 +2114,7 @@ namespace KHelperFunctions
                             // stop the rest, and earlier inserts stay in place.
                             InsertIntoDDSMetadata(strDocItem, strDBBaseFolder);
                         }
+                        bRetValue = true;
                     }
                     catch (Exception ex)
                     {
@@ -2125,8 +2126,6 @@ namespace KHelperFunctions
             {
                 KHelper.fnCaptureExceptionToLogs("Quatefen Collaboration DLL", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
             }
-            // bRetValue is never set to true, so this method always returns false whatever
-            // happened.
             return bRetValue;
         }
 
@@ -2310,8 +2309,6 @@ namespace KHelperFunctions
             try
             {
                 string strSqlitePath = fnGetSqliteFilePath(strDBBaseFolder);
-                // fnGetSqliteFilePath creates the tables only for a file that already exists. A
-                // new file created by Open here has no tables until the next connection.
                 objConnection = new SqliteConnection("Data Source=" + strSqlitePath);
                 ((SqliteConnection)objConnection).Open();
                 KHelper.fnCaptureInfoToLogs("connection opened successfully", false, "");

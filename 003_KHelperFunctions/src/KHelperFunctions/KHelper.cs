@@ -467,9 +467,7 @@ namespace KHelperFunctions
 			try
 			{
 				DirectoryInfo objDRInfo = new DirectoryInfo(strKeyBasePath);
-				// The login id goes into the pattern unescaped, so regex characters in it change
-				// the match.
-				var regex = new System.Text.RegularExpressions.Regex("^" + strLoginId + "_DECRYPT_[0-9]{4}_[0-9]{2}_[0-9]{2}_[0-9]{2}_[0-9]{2}_[0-9]{2}.txt$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+				var regex = new System.Text.RegularExpressions.Regex("^" + System.Text.RegularExpressions.Regex.Escape(strLoginId) + "_DECRYPT_[0-9]{4}_[0-9]{2}_[0-9]{2}_[0-9]{2}_[0-9]{2}_[0-9]{2}.txt$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 				var objFileInfo = objDRInfo.GetFiles("*.txt").Where(path => regex.IsMatch(path.Name)).ToList();
 				DateTime dtLatestLastModified = DateTime.MinValue;
 				foreach (System.IO.FileInfo objFI in objFileInfo)

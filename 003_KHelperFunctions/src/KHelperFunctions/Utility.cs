@@ -27,7 +27,7 @@ namespace KHelperFunctions
 
         public static string fnConvertToBase64(this string strData)
         {
-            return KHelper.fnConvertToBase64(strData);
+            return KHelper.fnConvertToBase64ForUTF8(strData);
         }
     }
 }
