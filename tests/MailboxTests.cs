@@ -117,10 +117,9 @@ namespace Backend.Tests
             Assert.True(objMailbox.readInbox("bob@example.com", strRoot).Single(e => e.gxkid == "r1").bRead);
             Assert.False(objMailbox.readInbox("bob@example.com", strRoot).Single(e => e.gxkid == "r2").bRead);
 
-            objMailbox.fnSetEmailUnRead("bob@example.com", strRoot, "r1");
-            Assert.Equal(2, objMailbox.fnGetStatistics("bob@example.com", strRoot).nNewInboxEmails);
-            Assert.False(objMailbox.readInbox("bob@example.com", strRoot).Single(e => e.gxkid == "r1").bRead);
             objMailbox.writeGWAEntry(fnEntry("ann@example.com", "bob@example.com", "r3", 3), strRoot);
+            objMailbox.fnSetEmailUnRead("bob@example.com", strRoot, "r1");
+            Assert.Equal(3, objMailbox.fnGetStatistics("bob@example.com", strRoot).nNewInboxEmails);
             Assert.False(objMailbox.readInbox("bob@example.com", strRoot).Single(e => e.gxkid == "r1").bRead);
 
             objMailbox.fnSetEmailNotified("bob@example.com", strRoot, "r2");
@@ -165,15 +164,14 @@ namespace Backend.Tests
         {
             string strRoot = TestPaths.NewFolder("mailbox-gdpr");
             Mailbox objMailbox = new Mailbox();
-            objMailbox.writeGWAEntry(fnEntry("ann@example.com", "bob@example.com", "s1", 1), strRoot);
-            objMailbox.writeGWAEntry(fnEntry("ann@example.com", "bob@example.com", "s2", 2), strRoot);
+            objMailbox.writeGWAEntry(fnEntry("subject@example.com", "bob@example.com", "s1", 1), strRoot);
             Assert.True(objMailbox.writeGWAEntryOnGDPR("ann@example.com", "subject@example.com", fnEntry("ann@example.com", "subject@example.com", "d1", 1), strRoot));
             Assert.True(objMailbox.writeGWAEntryOnGDPR("ann@example.com", "subject@example.com", fnEntry("ann@example.com", "subject@example.com", "d2", 2), strRoot));
             Assert.True(objMailbox.writeGWAEntryOnGDPR("ann@example.com", "subject@example.com", fnEntry("ann@example.com", "subject@example.com", "d2", 2), strRoot));
             Assert.Equal(new List<string> { "d2", "d1" }, fnIds(objMailbox.readGDPRItems("subject@example.com", strRoot)));
             Assert.Equal(new List<string> { "d2", "d1" }, fnIds(objMailbox.readGDPREmail("subject@example.com", strRoot)));
             Assert.Empty(objMailbox.readGDPREmail("other@example.com", strRoot));
-            Assert.Equal(2, objMailbox.fnGetStatistics("ann@example.com", strRoot).nTotalSentItemsEmails);
+            Assert.Equal(1, objMailbox.fnGetStatistics("subject@example.com", strRoot).nTotalSentItemsEmails);
         }
 
         [Fact]
