@@ -172,6 +172,10 @@ namespace Backend.Tests
             Assert.Equal(new List<string> { "d2", "d1" }, fnIds(objMailbox.readGDPREmail("subject@example.com", strRoot)));
             Assert.Empty(objMailbox.readGDPREmail("other@example.com", strRoot));
             Assert.Equal(1, objMailbox.fnGetStatistics("subject@example.com", strRoot).nTotalSentItemsEmails);
+
+            Assert.True(objMailbox.writeGWAEntryOnGDPR("ann@example.com", "new@example.com", fnEntry("ann@example.com", "new@example.com", "g1", 1), strRoot));
+            objMailbox.fnSetEmailRead("new@example.com", strRoot, "g1");
+            Assert.True(objMailbox.readGDPREmail("new@example.com", strRoot).Single().bRead);
         }
 
         [Fact]

@@ -783,7 +783,7 @@ namespace MailboxManager
                 {
                     this.fnUpdateInboxStatistics(strPath, lstEntries);
                 }
-                else if (strPath.Contains("sent.dat"))
+                else
                 {
                     this.fnUpdateSentItemStatistics(strPath, lstEntries);
                 }
@@ -905,8 +905,8 @@ namespace MailboxManager
         }
 
         /// <summary>
-        /// With an existing file, only the sent total changes. With no file, the statistics are
-        /// built as in the inbox case.
+        /// With an existing file, only the sent total changes, and only for sent.dat. With no file,
+        /// the statistics are built as in the inbox case.
         /// </summary>
         private void fnUpdateSentItemStatistics(string strPath, List<GWAEntry> lstEntries)
         {
@@ -929,7 +929,8 @@ namespace MailboxManager
                             {
                                 var bytes = ReadAllBytes(strStatPath, rootpath, strEmail);
                                 stats = (Statistics)MailboxManager.fnDeSearaliseFromByteArray(bytes);
-                                stats.nTotalSentItemsEmails = lstEntries.Count;
+                                if (strPath.Contains("sent.dat"))
+                                    stats.nTotalSentItemsEmails = lstEntries.Count;
                                 bytes = MailboxManager.fnSeraliseIntoBase64Object(stats);
                                 WriteAllBytes(strStatPath, rootpath, strEmail, bytes);
                             }
