@@ -140,12 +140,15 @@ namespace Backend.Tests
             TestDb.Execute("DELETE FROM gdpr_group_user WHERE gdpr_user_email LIKE '%@gdpr-groups.example'");
             long nSales = TestDb.Execute("INSERT INTO gdpr_groups (gdpr_group_name, gdpr_group_email_id, gdpr_corporate_user_id) VALUES ('GSales', 'sales@gdpr-groups.example', @p0)", nCorporateId);
             long nLegal = TestDb.Execute("INSERT INTO gdpr_groups (gdpr_group_name, gdpr_group_email_id, gdpr_corporate_user_id) VALUES ('GLegal', 'legal@gdpr-groups.example', @p0)", nCorporateId);
-            TestDb.Execute("INSERT INTO gdpr_group_user (gdpr_group_id, gdpr_user_email) VALUES (@p0, 'ann@gdpr-groups.example'), (@p0, 'bob@gdpr-groups.example'), (@p1, 'ann@gdpr-groups.example')", nSales, nLegal);
+            long nRD = TestDb.Execute("INSERT INTO gdpr_groups (gdpr_group_name, gdpr_group_email_id, gdpr_corporate_user_id) VALUES ('R&D', 'rd@gdpr-groups.example', @p0)", nCorporateId);
+            // The members of one group are not stored together.
+            TestDb.Execute("INSERT INTO gdpr_group_user (gdpr_group_id, gdpr_user_email) VALUES (@p0, 'ann@gdpr-groups.example'), (@p2, 'carl@gdpr-groups.example'), (@p0, 'bob@gdpr-groups.example'), (@p1, 'ann@gdpr-groups.example')", nSales, nLegal, nRD);
 
             Assert.True(GDPRFunctions.GetAllGdprGroups(strCorporate.ToUpper(), TestDb.Open(), out string strError, out string strResult), strError);
             XmlDocument objGroups = fnXml(strResult);
-            Assert.Equal(2, objGroups.SelectNodes("/grouplist/groupinfo").Count);
+            Assert.Equal(3, objGroups.SelectNodes("/grouplist/groupinfo").Count);
             Assert.Equal(2, objGroups.SelectNodes("/grouplist/groupinfo[name='GSales']/members/member").Count);
+            Assert.Equal("carl@gdpr-groups.example", objGroups.SelectSingleNode("/grouplist/groupinfo[name='R&D']/members").InnerText);
             Assert.Equal("legal@gdpr-groups.example", objGroups.SelectSingleNode("/grouplist/groupinfo[name='GLegal']/corporateadminemail").InnerText);
 
             Assert.True(GDPRFunctions.GetAllGdprGroupMembers("gsales,GLEGAL", TestDb.Open(), out strError, out strResult), strError);
@@ -154,6 +157,8 @@ namespace Backend.Tests
 
             Assert.True(GDPRFunctions.GetGDPRGroupsForMember("ANN@gdpr-groups.example", TestDb.Open(), out strError, out strResult), strError);
             Assert.Equal(2, fnXml(strResult).SelectNodes("/grouplist/name").Count);
+            Assert.True(GDPRFunctions.GetGDPRGroupsForMember("carl@gdpr-groups.example", TestDb.Open(), out strError, out strResult), strError);
+            Assert.Equal("R&D", fnXml(strResult).SelectSingleNode("/grouplist/name").InnerText);
         }
 
         [Fact]

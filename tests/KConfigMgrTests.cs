@@ -25,6 +25,9 @@ namespace Backend.Tests
             string strLog4Net = File.ReadAllText(Path.Combine(strFolder, "Log4Net.config.xml"));
             Assert.Contains("<remoteAddress value=\"127.0.0.1\" />", strLog4Net);
             Assert.Contains("<remotePort value=\"514\" />", strLog4Net);
+
+            // A save that cannot be written is reported, not passed over.
+            Assert.ThrowsAny<IOException>(() => new KConfigMgr(strFolder + "\\missing\\GalaxkeyConfig.xml").fnUpdate());
         }
 
         [Fact]
@@ -50,6 +53,9 @@ namespace Backend.Tests
             KConfigMgr objConfig = new KConfigMgr("<quatefen_config><ad><adurl>LDAP://127.0.0.1/dc=test</adurl><adenabled>yes</adenabled></ad></quatefen_config>", false);
             Assert.Equal("LDAP://127.0.0.1/dc=test", objConfig.fnGetStringValue("ad", "adurl"));
             Assert.False(objConfig.fnGetBooleanValue("ad", "adenabled"));
+            // A missing key leaves the settings given as text in place.
+            Assert.Equal("", objConfig.fnGetStringValue("gss", "gssfolderpath"));
+            Assert.Equal("LDAP://127.0.0.1/dc=test", objConfig.fnGetStringValue("ad", "adurl"));
             Assert.Equal("", new KConfigMgr("not xml", false).fnGetStringValue("ad", "adurl"));
         }
     }

@@ -23,17 +23,19 @@ namespace Backend.Tests
             Assert.Equal("o\\27brien@chat.local/phone", objPrepped.ToString());
             Assert.Equal("d'artagnan x", LockChatJid.UnescapeNode(LockChatJid.EscapeNode("d'artagnan x")));
             Assert.Equal("d\\27artagnan\\20x", LockChatJid.EscapeNode("d'artagnan x"));
+            Assert.Equal("a\\41b", LockChatJid.UnescapeNode("a\\41b"));
 
             Assert.True(new LockChatJid("ann@chat.local/a").EqualsBare(new LockChatJid("ann@chat.local/b")));
             Assert.False(new LockChatJid("ann@chat.local/a").Equals(new LockChatJid("ann@chat.local/b")));
             Assert.True(new LockChatJid("ann@chat.local/a").Equals(new LockChatJid("ann@chat.local/a")));
             Assert.Equal("bob@chat.local/pc", new LockChatJid("bob", "Chat.Local", "pc").ToString());
+            Assert.True(new LockChatJid("ann@chat.local").CompareTo(new LockChatJid("bob@chat.local")) < 0);
         }
 
         [Fact]
         public void GroupXmlRoundTripsInBothForms()
         {
-            LockChatGroup objGroup = new LockChatGroup { GroupID = "grp1", GroupName = "Team & Co", GroupDescription = "desc", Owner = "ann@chat.local" };
+            LockChatGroup objGroup = new LockChatGroup { GroupID = "grp1", GroupName = "Team & Co", GroupDescription = "desc", Owner = "ann@chat.local", GroupPublicKey = "<RSAKeyValue><Modulus>AQAB</Modulus></RSAKeyValue>" };
             objGroup.Administrators.Add("ann@chat.local");
             objGroup.Members.AddRange(new[] { "bob@chat.local", "carl@chat.local" });
 
@@ -42,6 +44,7 @@ namespace Backend.Tests
             Assert.Equal("Team & Co", objCopy.GroupName);
             Assert.Equal(objGroup.Members, objCopy.Members);
             Assert.Equal("ann@chat.local", objCopy.Owner);
+            Assert.Equal(objGroup.GroupPublicKey, objCopy.GroupPublicKey);
 
             string strApiXml = objGroup.GetXMLForAPI();
             Assert.StartsWith("<chatRoom><roomName>grp1</roomName><naturalName>Team &amp; Co</naturalName>", strApiXml);

@@ -26,6 +26,7 @@ namespace Backend.Tests
             Assert.Equal("chat.test.local:5222", objChat.ChatServerURL);
             Assert.Equal("admin", objChat.AdminUsername);
             Assert.Equal("adminpass", objChat.AdminChatPassword);
+            Assert.DoesNotContain("adminpass", objChat.ToString());
             Assert.Equal(LockChatSetup.RestBase, objChat.RestAPIURL);
             Assert.True(LockChatFunctions.fnValidateChatDetails(objChat));
             objChat.AdminChatPassword = "";
@@ -102,6 +103,7 @@ namespace Backend.Tests
                 Assert.True(objReader.Read());
                 Assert.Equal("DeleteGroup", objReader.GetString(0));
             }
+            Assert.Equal(LockChatAuditAction.DeleteGroup, new LockChatAudit { AuditActionMap = objAudit.AuditActionMap }.AuditAction);
         }
 
         private static LockChatPlaybackReviewRequestBackend fnReviewRequest(string strSession, string strReviewID, KeyValuePair<string, string> objRecordingKeys)
@@ -350,10 +352,11 @@ namespace Backend.Tests
         public void RequestHelpers()
         {
             XmlDocument objDoc = new XmlDocument();
-            objDoc.LoadXml("<parameters><lid> ann@example.com </lid><count>7</count><secret>" + KSecure.SymmIOS.Encrypt("s3cret", "k1") + "</secret><note>a &amp;lt;b&amp;gt;&lt;script&gt;x()&lt;/script&gt;</note><list><i>1</i><i>2</i></list></parameters>");
+            objDoc.LoadXml("<parameters><lid> ann@example.com </lid><count>7</count><secret>" + KSecure.SymmIOS.Encrypt("s3cret", "k1") + "</secret><note>a &amp;lt;b&amp;gt;&lt;script&gt;x()&lt;/script&gt;</note><note2>&amp;lt;script&amp;gt;x()&amp;lt;/script&amp;gt;ok</note2><list><i>1</i><i>2</i></list></parameters>");
             Assert.Equal("ann@example.com", LockChatFunctions.fnGetParameterSingleValue(objDoc, "parameters/lid"));
             Assert.Equal("s3cret", LockChatFunctions.fnGetParameterSingleValue(objDoc, "parameters/secret", "k1"));
             Assert.Equal("a <b>", LockChatFunctions.fnGetParameterSingleValue(objDoc, "parameters/note"));
+            Assert.Equal("ok", LockChatFunctions.fnGetParameterSingleValue(objDoc, "parameters/note2"));
             Assert.Equal(7, LockChatFunctions.fnGetParameterSingleValue<int>(objDoc, "parameters/count"));
             Assert.Equal(3, LockChatFunctions.fnGetParameterSingleValue<int>(objDoc, "parameters/missing", objDefaultValue: 3));
             Assert.Equal(new List<int> { 1, 2 }, LockChatFunctions.fnGetParameterListValue<int>(objDoc, "parameters/list"));

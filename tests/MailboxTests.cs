@@ -31,7 +31,7 @@ namespace Backend.Tests
             string strRoot = TestPaths.NewFolder("mailbox-local");
             Mailbox objMailbox = new Mailbox();
             Assert.True(objMailbox.writeGWAEntry(fnEntry("ann@example.com", "bob@example.com; carl@example.com", "g1", 1), strRoot), objMailbox.strError);
-            Assert.True(objMailbox.writeGWAEntry(fnEntry("ann@example.com", "bob@example.com", "g2", 3, "<b onclick='x()'>Hi</b><script>alert(1)</script>"), strRoot), objMailbox.strError);
+            Assert.True(objMailbox.writeGWAEntry(fnEntry("ann@example.com", "bob@example.com", "g2", 3, "<b onclick='x()'>Hi</b><script>alert(1)</SCRIPT>"), strRoot), objMailbox.strError);
             Assert.True(objMailbox.writeGWAEntry(fnEntry("ann@example.com", "bob@example.com", "G2", 3), strRoot));
             Assert.True(objMailbox.writeGWAEntry(fnEntry("dan@example.com", "bob@example.com", "g3", 2), strRoot));
 
@@ -46,6 +46,10 @@ namespace Backend.Tests
             Assert.Equal(3, objStats.nTotalInboxEmails);
             Assert.Equal(3, objStats.nNewInboxEmails);
             Assert.Equal(2, objMailbox.fnGetStatistics("ann@example.com", strRoot).nTotalSentItemsEmails);
+
+            // An inbox that cannot be written fails the delivery.
+            Directory.CreateDirectory(Path.Combine(strRoot, "erin@example.com", "inbox.dat"));
+            Assert.False(objMailbox.writeGWAEntry(fnEntry("ann@example.com", "erin@example.com", "g4", 4), strRoot));
         }
 
         [Fact]
@@ -64,6 +68,11 @@ namespace Backend.Tests
             Assert.Equal("cloud", objSent.strType);
             Assert.Equal("c1", objMailbox.readInbox("carl@example.com", strRoot).Single().gxkid);
             Assert.Empty(objMailbox.readInbox("bob@example.com", strRoot));
+
+            // Another sender's copy goes to that sender's own sent items.
+            Assert.True(objMailbox.writeGWAEntryOnSent("bob@example.com", fnEntry("ann@example.com", "carl@example.com", "c2", 6), strRoot));
+            Assert.Equal("c1", objMailbox.readSentItems("ann@example.com", strRoot).Single().gxkid);
+            Assert.Equal("c2", objMailbox.readSentItems("bob@example.com", strRoot).Single().gxkid);
         }
 
         [Fact]
@@ -80,7 +89,7 @@ namespace Backend.Tests
             Mailbox objMailbox = new Mailbox();
             using (var objMailDb = TestDb.Open())
             using (var objMainDb = TestDb.Open())
-                Assert.True(objMailbox.writeGWAEntryWithHybridCheck(fnEntry("ann@local.example", "eve@hybrid.example;fay@local.example", "h1", 7, "Contrat signé – Q3"), strRoot, objMailDb, objMainDb), objMailbox.strError);
+                Assert.True(objMailbox.writeGWAEntryWithHybridCheck(fnEntry("ann@local.example", "nobody;eve@hybrid.example;fay@local.example", "h1", 7, "Contrat signé – Q3"), strRoot, objMailDb, objMainDb), objMailbox.strError);
 
             Assert.Equal("h1", objMailbox.readInbox("fay@local.example", strRoot).Single().gxkid);
             Assert.Empty(objMailbox.readInbox("eve@hybrid.example", strRoot));

@@ -48,6 +48,18 @@ namespace Backend.Tests
             File.WriteAllText(Path.Combine(strFolder, "notes.txt"), "not a request file");
             Assert.True(RMSFunctions.fnAllRequestforSender(strFolder, out strError, out string strAll), strError);
             Assert.Equal(4, fnRequests(strAll).SelectNodes("/list/request").Count);
+            // A folder path relative to the working folder reads the same files.
+            string strWorkingFolder = Directory.GetCurrentDirectory();
+            try
+            {
+                Directory.SetCurrentDirectory(TestPaths.Root);
+                Assert.True(RMSFunctions.fnAllRequestforSender("rms", out strError, out strAll), strError);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(strWorkingFolder);
+            }
+            Assert.Equal(4, fnRequests(strAll).SelectNodes("/list/request").Count);
             Assert.False(RMSFunctions.fnAllRequestforSender(Path.Combine(strFolder, "none"), out strError, out strAll));
         }
 

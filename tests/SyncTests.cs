@@ -41,6 +41,12 @@ namespace Backend.Tests
                 Assert.Equal(2, objCopied.lstRows.Count);
                 foreach (DBRow objRow in objTable.lstRows)
                     Assert.Equal(objRow.rowData, objCopied.lstRows.Single(r => r.rowData["id"] == objRow.rowData["id"]).rowData);
+
+                // Without key reference fields, only the row read by its key is updated.
+                new MySqlCommand("UPDATE sync_sample SET name='Bobby' WHERE id=2", objSource).ExecuteNonQuery();
+                DBTable objBob = SyncFunctions.fnGetTableAndData("sync_sample", "id", "2", objSource);
+                SyncFunctions.fnUpdateOrInsertRow(objBob.lstRows.Single(), objTarget, objBob);
+                Assert.Equal(new[] { "Ann", "Bobby" }, SyncFunctions.fnGetTableAndData("sync_sample", "", "", objTarget).lstRows.OrderBy(r => r.rowData["id"]).Select(r => r.rowData["name"]));
             }
         }
 

@@ -24,6 +24,25 @@ namespace Backend.Tests
             Assert.Contains("USER/GET_PROFILE\t<parameters><lid>ws.ann@example.com</lid></parameters>", File.ReadAllLines(RecordFile));
 
             Assert.Equal("<gwp><result>false</result><message>Error calling webservice.</message><data></data></gwp>", TestDomain.Run("gwp_url", "http://127.0.0.1:9/", CallWhileServiceDown));
+            // validate_ssl false spares only the web service's host, with one check however often it is called.
+            Assert.Equal("TrustFailure 1", TestDomain.Run("validate_ssl", "false", CallWithoutCertificateChecks));
+        }
+
+        private static void CallWithoutCertificateChecks()
+        {
+            KHelper.fnCallWS("USER", "GET_PROFILE", "<parameters/>");
+            KHelper.fnCallWS("USER", "GET_PROFILE", "<parameters/>");
+            WebExceptionStatus objStatus = WebExceptionStatus.Success;
+            try
+            {
+                // The chat-server stand-in's certificate does not name 127.0.0.1.
+                new WebClient().DownloadString("https://127.0.0.1:19091/");
+            }
+            catch (WebException ex)
+            {
+                objStatus = ex.Status;
+            }
+            AppDomain.CurrentDomain.SetData("result", objStatus + " " + ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Length);
         }
 
         private static void CallWhileServiceDown()

@@ -119,13 +119,13 @@ namespace ADAuth.Common
                                     // LDAP filter cannot change the structure of the filter. The
                                     // account is matched by either sAMAccountName or
                                     // userPrincipalName.
-                                    search.Filter = "(|(sAMAccountName=" + strSafeLid + ")(userPrincipalName= " + strSafeLid + "))";
+                                    search.Filter = "(|(sAMAccountName=" + strSafeLid + ")(userPrincipalName=" + strSafeLid + "))";
                                 }
                                 else
                                 {
                                     KHelper.fnCaptureInfoToLogs("Preparing filter using identity=" + strADUser, false, "");
                                     string strSafeADUser = fnEscapeLdapFilterValue(strADUser);
-                                    search.Filter = "(|(sAMAccountName=" + strSafeADUser + ")(userPrincipalName= " + strSafeADUser + "))";
+                                    search.Filter = "(|(sAMAccountName=" + strSafeADUser + ")(userPrincipalName=" + strSafeADUser + "))";
                                 }
                                 KHelper.fnCaptureInfoToLogs("Adding attribute=" + strADEmail, false, "");
                                 search.PropertiesToLoad.Add(strADEmail);

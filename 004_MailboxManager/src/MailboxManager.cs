@@ -81,10 +81,9 @@ namespace MailboxManager
                         }
                         if (bProcessRecipient && fnIsInsideDataPath(strDataPath, strRecipient))
                         {
-                            // The domain is the text after the first "@". This runs after
-                            // fnIsInsideDataPath, and an address with no "@" throws here and
-                            // aborts the whole loop through the outer catch.
-                            string strRecipienrDomain = strRecipient.Split('@')[1];
+                            // The domain is the text after the first "@"; an address with no "@"
+                            // is taken whole.
+                            string strRecipienrDomain = strRecipient.Substring(strRecipient.IndexOf('@') + 1);
                             bool bIsHybrid = false;
                             long nCorporateID = -1;
                             // When the lookup fails or finds no row, bIsHybrid stays false and the
@@ -156,13 +155,14 @@ namespace MailboxManager
         {
             bIsHybrid = false;
             nCorproateID = -1;
+            MySqlDataReader reader = null;
             try
             {
                 // Only domains not marked deleted are matched. Any failure leaves the defaults,
                 // which are not hybrid and ID -1.
                 var commandCheckIsHybrid = new MySqlCommand("SELECT user_master.ishybrid, user_master.user_master_id FROM user_master,domains WHERE domains.user_master_id=user_master.user_master_id AND domains.domain=@domain and domains.deleted=false", connectionMain);
                 commandCheckIsHybrid.Parameters.AddWithValue("@domain", strDomain);
-                MySqlDataReader reader = commandCheckIsHybrid.ExecuteReader();
+                reader = commandCheckIsHybrid.ExecuteReader();
                 if (reader.Read())
                 {
                     bIsHybrid = Convert.ToBoolean(reader["ishybrid"].ToString());
@@ -175,19 +175,20 @@ namespace MailboxManager
                     reader = null;
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { reader?.Close(); }
         }
         private void fnCheckHybridIdentity(string strEmail, MySqlConnection connectionMain, out bool bIsHybrid, out long nCorproateID)
         {
             bIsHybrid = false;
             nCorproateID = -1;
+            MySqlDataReader reader = null;
             try
             {
                 // Links the address to its organisation through keysdata.corporate_id. Any failure
                 // leaves the defaults, which are not hybrid and ID -1.
                 var commandCheckIsHybrid = new MySqlCommand("SELECT user_master.ishybrid, user_master.user_master_id FROM user_master,keysdata WHERE keysdata.email=@email AND keysdata.corporate_id=user_master.user_master_id", connectionMain);
                 commandCheckIsHybrid.Parameters.AddWithValue("@email", strEmail);
-                MySqlDataReader reader = commandCheckIsHybrid.ExecuteReader();
+                reader = commandCheckIsHybrid.ExecuteReader();
                 if (reader.Read())
                 {
                     bIsHybrid = Convert.ToBoolean(reader["ishybrid"].ToString());
@@ -200,7 +201,7 @@ namespace MailboxManager
                     reader = null;
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { reader?.Close(); }
         }
 
         /// <summary>
@@ -285,8 +286,7 @@ namespace MailboxManager
         }
 
         /// <summary>
-        /// Writes the entry only to strSender's sent items. The read path comes from strSender, but
-        /// the contacts cache and the write path come from entry.From.
+        /// Writes the entry only to strSender's sent items, whose contacts cache it updates.
         /// </summary>
         public bool writeGWAEntryOnSent(string strSender, GWAEntry entry, string strDataPath)
         {
@@ -318,9 +318,9 @@ namespace MailboxManager
                         if (lstSendItems.Find(x => x.gxkid.Equals(entry.gxkid, StringComparison.OrdinalIgnoreCase)) == null)
                         {
                             lstSendItems.Add(entry);
-                            this.fnUpdateContactsCache(entry.From, strDataPath, entry.Recipients);
-                            Utility.fnCheckDirectory(strDataPath + entry.From);
-                            string strSentItemsPath = strDataPath + entry.From + "\\sent.dat";
+                            this.fnUpdateContactsCache(strSender, strDataPath, entry.Recipients);
+                            Utility.fnCheckDirectory(strDataPath + strSender);
+                            string strSentItemsPath = strDataPath + strSender + "\\sent.dat";
                             this.writeListToFile(strSentItemsPath, lstSendItems);
                         }
                     }
@@ -746,8 +746,8 @@ namespace MailboxManager
 
 
         /// <summary>
-        /// Rewrites the whole list as encrypted XML and then refreshes the statistics. It always
-        /// returns true, and failures show only in strError.
+        /// Rewrites the whole list as encrypted XML and then refreshes the statistics. It returns
+        /// false, with the message in strError, when the encryption or the write fails.
         /// </summary>
         private bool writeListToFile(string strPath, List<GWAEntry> lstEntries)
         {
@@ -776,7 +776,7 @@ namespace MailboxManager
                         // path.
                         var indexpath = strPath.IndexOf(strEmail);
                         var rootpath = strPath.Substring(0, indexpath);
-                        WriteAllText(strPath, rootpath, strEmail, strEncryptedXML);
+                        bReturn = WriteAllText(strPath, rootpath, strEmail, strEncryptedXML);
                     }
                 }
                 if (strPath.Contains("inbox.dat"))
@@ -790,6 +790,7 @@ namespace MailboxManager
             }
             catch (Exception e)
             {
+                bReturn = false;
                 strError = e.Message;
             }
             return bReturn;
@@ -860,7 +861,7 @@ namespace MailboxManager
                             {
                                 stats.nNewInboxEmails = 0;
                             }
-                            stats.nTotalInboxEmails = lstInbox.Count;
+                            stats.nTotalInboxEmails = lstInbox?.Count ?? 0;
 
                             if (lstInbox != null)
                             {
@@ -877,7 +878,7 @@ namespace MailboxManager
                             }
                             else
                             {
-                                stats.nTotalSentItemsEmails = lstSentItems.Count;
+                                stats.nTotalSentItemsEmails = 0;
                             }
 
                             stats.lstTop5NewEmails = new List<GWAEntry>();
@@ -949,7 +950,7 @@ namespace MailboxManager
                             {
                                 stats.nNewInboxEmails = 0;
                             }
-                            stats.nTotalInboxEmails = lstInbox.Count;
+                            stats.nTotalInboxEmails = lstInbox?.Count ?? 0;
 
                             if (lstInbox != null)
                             {
@@ -966,7 +967,7 @@ namespace MailboxManager
                             }
                             else
                             {
-                                stats.nTotalSentItemsEmails = lstSentItems.Count;
+                                stats.nTotalSentItemsEmails = 0;
                             }
 
                             stats.lstTop5NewEmails = new List<GWAEntry>();
@@ -1746,10 +1747,7 @@ namespace MailboxManager
                     var bContinue = false;
                     while (!bContinue)
                     {
-                        // The check for "<script" ignores case but the check for "</script>" does
-                        // not, so a closing tag written in another case ends the loop and leaves
-                        // the script block in place.
-                        if (strHTML.ToLower().Contains("<script") && strHTML.Contains("</script>"))
+                        if (strHTML.ToLower().Contains("<script") && strHTML.ToLower().Contains("</script>"))
                         {
                             var indexOfStart = strHTML.IndexOf("<script", 0, StringComparison.OrdinalIgnoreCase);
                             if (indexOfStart >= 0)

@@ -58,7 +58,7 @@ namespace KConfigManager
             {
 				strXML = File.ReadAllText(m_strPath);
             }
-            else
+            else if (!string.IsNullOrEmpty(m_strPath))
             {
 				strXML = "<?xml version=\"1.0\" encoding=\"utf-8\"?><quatefen_config></quatefen_config>";
 			}
@@ -198,13 +198,14 @@ namespace KConfigManager
 
 		/// <summary>
 		/// Saves the settings, then writes Log4Net.config.xml beside them using the syslog server
-		/// and port; a path without a backslash throws and is ignored, skipping that file.
+		/// and port; a path without a backslash skips that file. Settings given as text have no file
+		/// to save to, and a failed save throws.
 		/// </summary>
 		public void fnUpdate()
 		{
 			try
 			{
-				if (m_objXML != null)
+				if (m_objXML != null && !string.IsNullOrEmpty(m_strPath))
 				{
 					m_objXML.Save(m_strPath);
 					// These reads can themselves add missing syslog keys, which calls this method
@@ -232,7 +233,7 @@ namespace KConfigManager
 				}
 
 			}
-			catch (Exception)
+			catch (ArgumentOutOfRangeException)
 			{
 
 			}

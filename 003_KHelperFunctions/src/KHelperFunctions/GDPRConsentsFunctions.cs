@@ -146,10 +146,8 @@ namespace KHelperFunctions
                     {
                         string info = "";
                         object val = dataReader["metadata"];
-                        if (val != null)
+                        if (val != null && val != DBNull.Value)
                         {
-                            // The cast assumes a binary column; a database NULL arrives as DBNull,
-                            // not null, so the cast throws and the error goes to strError.
                             byte[] infoAsBytes = (byte[])val;
                             if (infoAsBytes != null && infoAsBytes.Length > 0)
                                 info = Encoding.UTF8.GetString(infoAsBytes);

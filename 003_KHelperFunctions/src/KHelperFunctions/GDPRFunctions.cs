@@ -314,12 +314,7 @@ namespace KHelperFunctions
 
                                             XmlNode updatedOnNode = updatenode.SelectSingleNode("updatedon");
                                             XmlNode updatedOneNode = (updatedOnNode != null) ? updatenode.SelectSingleNode("updatedon") : xmlDoc.CreateNode(XmlNodeType.Element, "updatedon", null);
-                                            // updatedon is written with
-                                            // DateTime.UtcNow.ToString(), which uses the current
-                                            // culture's format. This differs from the fixed
-                                            // "yyyy/MM/dd HH:mm:ss" format written when the user
-                                            // is created.
-                                            updatedOneNode.InnerText = DateTime.UtcNow.ToString();
+                                            updatedOneNode.InnerText = DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss");
 
                                             if (usernamesel != null)
                                             {
@@ -1184,7 +1179,7 @@ namespace KHelperFunctions
                     objMySqlDataReader = null;
                 }
 
-                MySql.Data.MySqlClient.MySqlCommand objMySqlCommand = new MySql.Data.MySqlClient.MySqlCommand("SELECT a.gdpr_group_id as gId,a.gdpr_group_name as name,a.gdpr_group_email_id as GroupEmail, b.gdpr_user_email  as userEmail FROM gdpr_groups a inner join gdpr_group_user b on a.gdpr_group_id = b.gdpr_group_id where a.gdpr_corporate_user_id=Lower(@strloginid)", connection);
+                MySql.Data.MySqlClient.MySqlCommand objMySqlCommand = new MySql.Data.MySqlClient.MySqlCommand("SELECT a.gdpr_group_id as gId,a.gdpr_group_name as name,a.gdpr_group_email_id as GroupEmail, b.gdpr_user_email  as userEmail FROM gdpr_groups a inner join gdpr_group_user b on a.gdpr_group_id = b.gdpr_group_id where a.gdpr_corporate_user_id=Lower(@strloginid) order by a.gdpr_group_id", connection);
                 // The parameter is bound as Int64 to the numeric corporate id, even though the SQL
                 // wraps it in Lower(). The id is compared as a number, not as the login text.
                 objMySqlCommand.Parameters.Add("@strloginid", MySql.Data.MySqlClient.MySqlDbType.Int64).Value = corporateId;
@@ -1209,8 +1204,8 @@ namespace KHelperFunctions
                     
                     // A groupinfo element is opened the first time a group id is seen, and the
                     // previous one is closed first unless this is the first group. Members are
-                    // always appended to the most recently opened group, so the rows of one group
-                    // are expected to arrive together.
+                    // always appended to the most recently opened group; the query orders the rows
+                    // by group id, so the rows of one group arrive together.
                     if (!lstgroups.Contains(strgId))
                     {
                         if (lstgroups.Count == 0)
@@ -1222,15 +1217,13 @@ namespace KHelperFunctions
                             strResult = strResult + "</members></groupinfo><groupinfo>";
                         }
 
-                        // Names, emails and members are concatenated without XML escaping, so a
-                        // value containing "<" or "&" yields text that will not parse.
-                        strResult = strResult + "<name>" + objMySqlDataReader[1].ToString() + "</name>";
-                        strResult = strResult + "<corporateadminemail>" + objMySqlDataReader[2].ToString() + "</corporateadminemail>";
+                        strResult = strResult + "<name>" + System.Security.SecurityElement.Escape(objMySqlDataReader[1].ToString()) + "</name>";
+                        strResult = strResult + "<corporateadminemail>" + System.Security.SecurityElement.Escape(objMySqlDataReader[2].ToString()) + "</corporateadminemail>";
                         strResult = strResult + "<members>";
                         lstgroups.Add(strgId);
                     }
                     
-                    strResult = strResult + "<member>" + objMySqlDataReader[3].ToString() + "</member>";
+                    strResult = strResult + "<member>" + System.Security.SecurityElement.Escape(objMySqlDataReader[3].ToString()) + "</member>";
                     
                   
                 }
@@ -1361,7 +1354,7 @@ namespace KHelperFunctions
                     {
                         // A member appearing in two requested groups is listed twice, because the
                         // join returns one row per membership.
-                        strReturnvalue = strReturnvalue + "<member>" + objMySqlDataReader["gdpr_user_email"]?.ToString() + "</member>";
+                        strReturnvalue = strReturnvalue + "<member>" + System.Security.SecurityElement.Escape(objMySqlDataReader["gdpr_user_email"]?.ToString()) + "</member>";
                     }
 
                     result = true;
@@ -2802,7 +2795,7 @@ namespace KHelperFunctions
                 while (objMySqlDataReader.Read())
                 {
                     string strGroupName = objMySqlDataReader[0].ToString().Trim();
-                    strResult = strResult + "<name>" + strGroupName + "</name>";
+                    strResult = strResult + "<name>" + System.Security.SecurityElement.Escape(strGroupName) + "</name>";
                 }
                 strResult = strResult + "</grouplist>";
                 result = true;

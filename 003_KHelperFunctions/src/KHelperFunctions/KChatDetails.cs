@@ -60,8 +60,7 @@ namespace KHelperFunctions
         {
             try
             {
-                // The admin password appears in this output in plain text.
-                return $"Chat URL: {ChatServerURL}, Rest URL: {RestAPIURL}, Username: {AdminUsername}, Password: {AdminChatPassword}, Corp ID: {CorporateID}, W/o Port: {fnGetChatServerWithoutPort()}";
+                return $"Chat URL: {ChatServerURL}, Rest URL: {RestAPIURL}, Username: {AdminUsername}, Corp ID: {CorporateID}, W/o Port: {fnGetChatServerWithoutPort()}";
             }
             catch (Exception)
             {

@@ -248,6 +248,7 @@ namespace KHelperFunctions
 
         public static void fnCaptureExceptionToLogs(string strAppName, string strLogName, string strFunctionName, Exception ex, string strDataToCapture = "", string siteName = "")
         {
+            string strProcessID = System.Threading.Thread.CurrentThread.ManagedThreadId.ToString();
             Task.Run(() =>
             {
                 string strMsg = "[APPLICATION: " + strAppName + "]\r\n";
@@ -308,7 +309,6 @@ namespace KHelperFunctions
                     }
 
                     string strPlaform = strAppName;
-                    string strProcessID = System.Threading.Thread.CurrentThread.ManagedThreadId.ToString();
                     string strException = strMsg;
 
                     // call webservice
@@ -331,16 +331,18 @@ namespace KHelperFunctions
                     if (!string.IsNullOrEmpty(strValidateSSL))
                         Boolean.TryParse(strValidateSSL, out validateSSL);
 
+                    string strGWPWS = "https://gwp.quatefen.com/GWPService.asmx";
                     if (!validateSSL)
                     {
-                        ServicePointManager.ServerCertificateValidationCallback += (se, cert, chain, sslerror) =>
+                        // Only the web service's own host is taken without a valid certificate.
+                        ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
                         {
-                            return true;
+                            return sslerror == System.Net.Security.SslPolicyErrors.None || (se is HttpWebRequest && ((HttpWebRequest)se).RequestUri.Authority == new Uri(strGWPWS).Authority);
                         };
                     }
                     else
                     {
-                        ServicePointManager.ServerCertificateValidationCallback += (se, cert, chain, sslerror) =>
+                        ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
                         {
                             bool isValid = true;
                             if (sslerror != System.Net.Security.SslPolicyErrors.None)
@@ -354,8 +356,6 @@ namespace KHelperFunctions
 
                     using (WebClient client = new WebClient())
                     {
-                        string strGWPWS = "https://gwp.quatefen.com/GWPService.asmx";
-
                         // check for custom gwp_url
                         string strURL = ConfigReader.ConfigReader.fnReadWebConfigData("gwp_url", "");
                         if (!string.IsNullOrEmpty(strURL))
@@ -417,9 +417,8 @@ namespace KHelperFunctions
             {
                 HttpWebRequest request = System.Net.WebRequest.Create(strUrl) as HttpWebRequest;
                 request.Method = "HEAD";
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-
-                return (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired);
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+                    return (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired);
             }
             catch (Exception ex)
             {
@@ -694,16 +693,18 @@ namespace KHelperFunctions
                 if (!string.IsNullOrEmpty(strValidateSSL))
                     Boolean.TryParse(strValidateSSL, out validateSSL);
 
+                string strGWPWS = "https://gwp.quatefen.com/GWPService.asmx";
                 if (!validateSSL)
                 {
-                    ServicePointManager.ServerCertificateValidationCallback += (se, cert, chain, sslerror) =>
+                    // Only the web service's own host is taken without a valid certificate.
+                    ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
                     {
-                        return true;
+                        return sslerror == System.Net.Security.SslPolicyErrors.None || (se is HttpWebRequest && ((HttpWebRequest)se).RequestUri.Authority == new Uri(strGWPWS).Authority);
                     };
                 }
                 else
                 {
-                    ServicePointManager.ServerCertificateValidationCallback += (se, cert, chain, sslerror) =>
+                    ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
                     {
                         bool isValid = true;
                         if (sslerror != System.Net.Security.SslPolicyErrors.None)
@@ -717,8 +718,6 @@ namespace KHelperFunctions
 
                 using (WebClient client = new WebClient())
                 {
-                    string strGWPWS = "https://gwp.quatefen.com/GWPService.asmx";
-
                     // check for custom gwp_url
                     string strURL = ConfigReader.ConfigReader.fnReadWebConfigData("gwp_url", "");
                     if (!string.IsNullOrEmpty(strURL))

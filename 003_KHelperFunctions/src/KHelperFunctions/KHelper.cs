@@ -148,7 +148,7 @@ namespace KHelperFunctions
             {
                 // Creates the parent folder first so writing into a new folder succeeds.
                 string strFilePath = System.IO.Path.GetDirectoryName(strFilename);
-                if (!Directory.Exists(strFilePath))
+                if (!string.IsNullOrEmpty(strFilePath) && !Directory.Exists(strFilePath))
                     Directory.CreateDirectory(strFilePath);
                 File.WriteAllText(strFilename, strText);
             }
@@ -168,7 +168,7 @@ namespace KHelperFunctions
             try
             {
                 string strFilePath = System.IO.Path.GetDirectoryName(strFilename);
-                if (!Directory.Exists(strFilePath))
+                if (!string.IsNullOrEmpty(strFilePath) && !Directory.Exists(strFilePath))
                     Directory.CreateDirectory(strFilePath);
                 File.WriteAllBytes(strFilename, arrBytes);
             }

@@ -41,10 +41,9 @@ namespace KHelperFunctions
             {
                 LockChatAuditAction objLockChatAuditAction;
 
-                // The setter parses the raw value; a string carrying the "LockChat." prefix
-                // written by the getter will not parse, leaving AuditAction unchanged, and any
-                // unparsable text is ignored silently.
-                if (Enum.TryParse(value, out objLockChatAuditAction))
+                // Takes the value with or without the "LockChat." prefix that the getter writes;
+                // any unparsable text is ignored silently.
+                if (Enum.TryParse(value?.Replace("LockChat.", ""), out objLockChatAuditAction))
                 {
                     AuditAction = objLockChatAuditAction;
                 }

@@ -565,7 +565,7 @@ namespace KHelperFunctions
 
 					if (lcMessageForRecording.GroupMembers.Count > 0)
 					{
-						if (nRecordedMessageID != -1)
+						if (nRecordedMessageID > 0)
 						{
 							string strInsertMembersSQL = "INSERT INTO recorded_messages_group_members (recorded_message_id, member_email, created) VALUES (@recorded_message_id, @member_email, @created)";
 							using (MySqlCommand commandMem = new MySqlCommand(strInsertMembersSQL, connection))
@@ -814,7 +814,7 @@ namespace KHelperFunctions
 			{
 				strGroupID = strGroupID.Split('@')[0];
 
-				string strQuery = $"SELECT naturalName FROM { fnGetTableNameAsFound("ofmucroom", "")  } WHERE name=@name;";
+				string strQuery = $"SELECT naturalName FROM { fnGetTableNameAsFound("ofmucroom", strApplianceFolder)  } WHERE name=@name;";
 				using (MySqlConnection connection = fnGetOpenFireConnection(strApplianceFolder))
 				{
 					using (MySqlCommand command = new MySqlCommand(strQuery, connection))
@@ -1247,7 +1247,8 @@ namespace KHelperFunctions
 								sbReplacer.Replace("&lt;", "<");
 								sbReplacer.Replace("&gt;", ">");
 								sbReplacer.Replace("&amp;", "&");
-								strRetVal = sbReplacer.ToString();
+								// The decoded text can hold markup again, so it is filtered once more.
+								strRetVal = fnSecureInputByRemovingScripts(sbReplacer.ToString());
 							}
 						}
 					}
@@ -1898,7 +1899,7 @@ namespace KHelperFunctions
 				}
 				string strIdentityClean = new string(strIdentity.ToCharArray());
 				strIdentityClean = strIdentityClean.Trim().ToLower();
-				bInList = fnGetFilterList().Contains(strIdentityClean);
+				bInList = fnGetFilterList().Contains(strIdentityClean, StringComparer.OrdinalIgnoreCase);
 			}
 			catch (Exception ex)
 			{
@@ -2648,8 +2649,7 @@ namespace KHelperFunctions
 				}
 				try
 				{
-					HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-
+					using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
 					if (httpWebResponse.StatusCode == HttpStatusCode.OK || httpWebResponse.StatusCode == HttpStatusCode.Created)
 					{
 						bReturn = true;
@@ -2662,6 +2662,7 @@ namespace KHelperFunctions
 				catch (WebException ex)
 				{
 					strResult = ((HttpWebResponse)ex.Response).StatusCode.ToString();
+					ex.Response.Close();
 				}
 			}
 			catch (Exception ex)

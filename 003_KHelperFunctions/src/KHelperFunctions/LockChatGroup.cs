@@ -154,7 +154,7 @@ namespace KHelperFunctions
             // culture too, so both sides must use the same culture.
             strXML += "<created_on>" + SecurityElement.Escape(m_dtCreatedOn.ToString()) + "</created_on>";
             strXML += "<key>" + SecurityElement.Escape(GroupKeyGXK) + "</key>";
-            strXML += "<pub_key>" + SecurityElement.Escape(GroupPublicKey) + "</pub_key>";
+            strXML += "<pub_key>" + SecurityElement.Escape(KHelper.fnConvertToBase64(GroupPublicKey ?? "")) + "</pub_key>";
             strXML += "<a>" + SecurityElement.Escape(GroupAvatar) + "</a>";
             strXML += "<ag>" + SecurityElement.Escape(GroupAvatarGXK) + "</ag>";
             strXML += "</group>";
@@ -196,9 +196,7 @@ namespace KHelperFunctions
                 GroupPublicKey = LockChatFunctions.fnGetParameterSingleValue<string>(xml, "group/pub_key");
                 if (!string.IsNullOrWhiteSpace(GroupPublicKey))
                 {
-                    // Only pub_key is base64-decoded on read. GetXML writes GroupPublicKey as it
-                    // is, so a value that goes through GetXML and then SetXML is decoded one extra
-                    // time.
+                    // Only pub_key is in base64, as GetXML writes it.
                     GroupPublicKey = KHelper.fnConvertFromBase64(GroupPublicKey);
                 }
                 GroupAvatar = LockChatFunctions.fnGetParameterSingleValue<string>(xml, "group/a");

@@ -113,9 +113,10 @@ namespace KHelperFunctions
 
                 // Extract local, domain and resource of the room jid
                 int iAtPos = fullJid.IndexOf('@');
-                // Only the first '@' and first '/' are used; an '@' after the slash makes the
-                // domain span negative, which throws and returns false.
+                // Only the first '@' and first '/' are used; an '@' after the slash belongs to
+                // the resource.
                 int iSlashPos = fullJid.IndexOf('/');
+                if (iSlashPos != -1 && iAtPos > iSlashPos) iAtPos = -1;
 
                 // Some JIDs are just invalid
                 if (iAtPos == 0 || iSlashPos == 0)
@@ -157,12 +158,9 @@ namespace KHelperFunctions
                         strResource = fullJid.Substring(iSlashPos + 1);
                     }
                 }
-                if (strLocal != null)
-                    _local = strLocal;
-                if (strDomain != null)
-                    _domain = strDomain;
-                if (strResource != null)
-                    _resource = strResource;
+                _local = strLocal;
+                _domain = strDomain;
+                _resource = strResource;
                 _fullJid = fullJid;
                 return true;
             }
@@ -358,9 +356,7 @@ namespace KHelperFunctions
         /// <returns></returns>
         public int CompareTo(LockChatJid other)
         {
-            // The arguments are swapped (other, this), so the sign is reversed from the usual
-            // CompareTo convention.
-            return new LockChatFullJidComparer().Compare(other, this);
+            return new LockChatFullJidComparer().Compare(this, other);
         }
 
         /// <summary>
@@ -430,8 +426,8 @@ namespace KHelperFunctions
             for (int i = 0; i < node.Length; i++)
             {
                 var c = node[i];
-                // The check is i + 2 < Length, so an escape ending exactly at the last index is
-                // left undecoded, e.g. "a\40" stays as it is.
+                // A backslash needs two more characters to start an escape; one of no known code
+                // is kept as it is.
                 if (c == '\\' && i + 2 < node.Length)
                 {
                     i++;
@@ -480,6 +476,7 @@ namespace KHelperFunctions
                         if (c2 == '0')
                         {
                             sb.Append("@");
+                            continue;
                         }
                     }
                     if (c1 == '5')
@@ -487,8 +484,10 @@ namespace KHelperFunctions
                         if (c2 == 'c')
                         {
                             sb.Append("\\");
+                            continue;
                         }
                     }
+                    sb.Append(c).Append(c1).Append(c2);
                 }
                 else
                 {

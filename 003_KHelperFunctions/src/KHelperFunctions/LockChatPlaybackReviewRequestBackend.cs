@@ -241,11 +241,9 @@ namespace KHelperFunctions
 
                 string strTimeRemaining = "Time Remaining: ";
 
-                // Hours leaves out whole days, so a window over 24 hours shows too little time
-                // remaining.
-                if (0 < ts.Hours)
+                if (0 < (int)ts.TotalHours)
                 {
-                    strTimeRemaining += string.Format("{0} hours", ts.Hours);
+                    strTimeRemaining += string.Format("{0} hours", (int)ts.TotalHours);
                 }
 
                 if (0 < ts.Minutes)

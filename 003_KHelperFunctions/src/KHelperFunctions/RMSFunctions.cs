@@ -934,7 +934,7 @@ namespace KHelperFunctions
                         // folder are skipped.
                         if (strfilename.EndsWith(".rms", StringComparison.OrdinalIgnoreCase))
                         {
-                            string text = File.ReadAllText(Path.Combine(RMSFolderPath, strfilename));
+                            string text = File.ReadAllText(strfilename);
                             string strtext = string.Empty;
                             if (!KSecure.SymmIOS.Decrypt(text, KSecure.Constants.IOSEXCHANGE, out strtext))
                             {

@@ -257,6 +257,11 @@ namespace KHelperFunctions
                 {
                     strGetQuery += " WHERE " + strKeyValueAppendWithCondition;
                 }
+                else if (!dBTable.strUpdateQuery.EndsWith("WHERE ("))
+                {
+                    // Without key reference fields the row is found by the key it was read with.
+                    strGetQuery += dBTable.strUpdateQuery.Substring(dBTable.strUpdateQuery.IndexOf(" WHERE "));
+                }
 
                 bool bIsPresent = false;
 
@@ -285,10 +290,10 @@ namespace KHelperFunctions
                     // Find the index of the "WHERE" keyword
                     int whereIndex = query.IndexOf("WHERE");
 
-                    // Extract the query without the "WHERE" condition
-                    query = query.Substring(0, whereIndex);
+                    // Replace the "WHERE" condition with the key reference fields, if any
                     if (!string.IsNullOrEmpty(strKeyValueAppendWithCondition))
                     {
+                        query = query.Substring(0, whereIndex);
                         query += " WHERE " + strKeyValueAppendWithCondition;
                     }
                     using (var cmd = new MySqlCommand(query, connection))
