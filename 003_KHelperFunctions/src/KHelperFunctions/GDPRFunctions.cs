@@ -98,7 +98,7 @@ namespace KHelperFunctions
                                     return result;
                                 }
                             }
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "user", null);
+                            XmlNode userelem = xmlDoc.CreateNode(XmlNodeType.Element, "user", null);
 
                             XmlNode useremail = xmlDoc.CreateNode(XmlNodeType.Element, "email", null);
                             useremail.InnerText = emailid;
@@ -116,18 +116,18 @@ namespace KHelperFunctions
 
                             // Child order is email, name, createdon, updatedon, group. Readers
                             // that address children by name are unaffected by this order.
-                            xern.AppendChild(useremail);
-                            xern.AppendChild(username);
-                            xern.AppendChild(createdon);
+                            userelem.AppendChild(useremail);
+                            userelem.AppendChild(username);
+                            userelem.AppendChild(createdon);
 
                             XmlNode userupdatedon = xmlDoc.CreateNode(XmlNodeType.Element, "updatedon", null);
                             userupdatedon.InnerText = createdon.InnerText;
-                            xern.AppendChild(userupdatedon);
-                            xern.AppendChild(usergroup);
+                            userelem.AppendChild(userupdatedon);
+                            userelem.AppendChild(usergroup);
 
                             XmlNode searelem = xmlDoc.SelectSingleNode("/userlist");
                             XmlNode rootNode = xmlDoc.SelectSingleNode("/userlist");
-                            rootNode.AppendChild(xern);
+                            rootNode.AppendChild(userelem);
                             // Replacing the root with itself leaves the document unchanged. The
                             // AppendChild on the line above has already changed it in place.
                             xmlDoc.ReplaceChild(rootNode, searelem);
@@ -140,8 +140,8 @@ namespace KHelperFunctions
                         }
                         else if (string.IsNullOrEmpty(data))
                         {
-                            XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "userlist", null);
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "user", null);
+                            XmlNode userlistelem = xmlDoc.CreateNode(XmlNodeType.Element, "userlist", null);
+                            XmlNode userelem = xmlDoc.CreateNode(XmlNodeType.Element, "user", null);
 
                             XmlNode useremail = xmlDoc.CreateNode(XmlNodeType.Element, "email", null);
                             useremail.InnerText = emailid;
@@ -155,18 +155,18 @@ namespace KHelperFunctions
                             XmlNode usergroup = xmlDoc.CreateNode(XmlNodeType.Element, "group", null);
                             usergroup.InnerText = groupname;
 
-                            xern.AppendChild(useremail);
-                            xern.AppendChild(username);
-                            xern.AppendChild(createdon);
+                            userelem.AppendChild(useremail);
+                            userelem.AppendChild(username);
+                            userelem.AppendChild(createdon);
 
                             XmlNode userupdatedon = xmlDoc.CreateNode(XmlNodeType.Element, "updatedon", null);
                             userupdatedon.InnerText = createdon.InnerText;
-                            xern.AppendChild(userupdatedon);
-                            xern.AppendChild(usergroup);
+                            userelem.AppendChild(userupdatedon);
+                            userelem.AppendChild(usergroup);
 
-                            erne.AppendChild(xern);
+                            userlistelem.AppendChild(userelem);
 
-                            xmlDoc.AppendChild(erne);
+                            xmlDoc.AppendChild(userlistelem);
                             xmlDoc.Save(gdprUserInfo);
                             KHelper.EncryptFileData(gdprUserInfo);
                             result = true;
@@ -174,7 +174,7 @@ namespace KHelperFunctions
                         else
                         {
 
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "user", null);
+                            XmlNode userelem = xmlDoc.CreateNode(XmlNodeType.Element, "user", null);
 
                             XmlNode useremail = xmlDoc.CreateNode(XmlNodeType.Element, "email", null);
                             useremail.InnerText = emailid;
@@ -188,19 +188,19 @@ namespace KHelperFunctions
                             XmlNode usergroup = xmlDoc.CreateNode(XmlNodeType.Element, "group", null);
                             usergroup.InnerText = groupname;
 
-                            xern.AppendChild(useremail);
-                            xern.AppendChild(username);
-                            xern.AppendChild(createdon);
+                            userelem.AppendChild(useremail);
+                            userelem.AppendChild(username);
+                            userelem.AppendChild(createdon);
 
                             XmlNode userupdatedon = xmlDoc.CreateNode(XmlNodeType.Element, "updatedon", null);
                             userupdatedon.InnerText = createdon.InnerText;
-                            xern.AppendChild(userupdatedon);
-                            xern.AppendChild(usergroup);
+                            userelem.AppendChild(userupdatedon);
+                            userelem.AppendChild(usergroup);
 
 
                             XmlNode searelem = xmlDoc.SelectSingleNode("/userlist");
                             XmlNode rootNode = xmlDoc.SelectSingleNode("/userlist");
-                            rootNode.AppendChild(xern);
+                            rootNode.AppendChild(userelem);
                             xmlDoc.ReplaceChild(rootNode, searelem);
                             xmlDoc.Save(gdprUserInfo);
                             KHelper.EncryptFileData(gdprUserInfo);
@@ -217,8 +217,8 @@ namespace KHelperFunctions
                     // check on this path.
                     XmlDocument xmlDoc = new XmlDocument();
 
-                    XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "userlist", null);
-                    XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "user", null);
+                    XmlNode userlistelem = xmlDoc.CreateNode(XmlNodeType.Element, "userlist", null);
+                    XmlNode userelem = xmlDoc.CreateNode(XmlNodeType.Element, "user", null);
 
                     XmlNode useremail = xmlDoc.CreateNode(XmlNodeType.Element, "email", null);
                     useremail.InnerText = emailid;
@@ -232,19 +232,19 @@ namespace KHelperFunctions
                     XmlNode usergroup = xmlDoc.CreateNode(XmlNodeType.Element, "group", null);
                     usergroup.InnerText = groupname;
 
-                    xern.AppendChild(useremail);
-                    xern.AppendChild(username);
-                    xern.AppendChild(createdon);
+                    userelem.AppendChild(useremail);
+                    userelem.AppendChild(username);
+                    userelem.AppendChild(createdon);
 
                     XmlNode userupdatedon = xmlDoc.CreateNode(XmlNodeType.Element, "updatedon", null);
                     userupdatedon.InnerText = createdon.InnerText;
-                    xern.AppendChild(userupdatedon);
+                    userelem.AppendChild(userupdatedon);
 
 
-                    xern.AppendChild(usergroup);
+                    userelem.AppendChild(usergroup);
 
-                    erne.AppendChild(xern);
-                    xmlDoc.AppendChild(erne);
+                    userlistelem.AppendChild(userelem);
+                    xmlDoc.AppendChild(userlistelem);
                     xmlDoc.Save(gdprUserInfo);
                     KHelper.EncryptFileData(gdprUserInfo);
                     result = true;
@@ -741,10 +741,10 @@ namespace KHelperFunctions
                                     return result;
                                 }
                             }
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "customfield", null);
+                            XmlNode customfieldelem = xmlDoc.CreateNode(XmlNodeType.Element, "customfield", null);
 
-                            XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "label", null);
-                            erne.InnerText = field_label;
+                            XmlNode labelelem = xmlDoc.CreateNode(XmlNodeType.Element, "label", null);
+                            labelelem.InnerText = field_label;
 
                             XmlNode type = xmlDoc.CreateNode(XmlNodeType.Element, "type", null);
                             type.InnerText = field_type;
@@ -759,31 +759,31 @@ namespace KHelperFunctions
                             createdon.InnerText = DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss");
 
 
-                            xern.AppendChild(erne);
-                            xern.AppendChild(type);
+                            customfieldelem.AppendChild(labelelem);
+                            customfieldelem.AppendChild(type);
 
                             // Child order is label, type, isconcent, consents_count, isrequired,
                             // createdon, and then the optional elements.
-                            xern.AppendChild(isconcentelem);
+                            customfieldelem.AppendChild(isconcentelem);
 
                             XmlNode consentcount = xmlDoc.CreateNode(XmlNodeType.Element, "consents_count", null);
                             consentcount.InnerText = "0";
-                            xern.AppendChild(consentcount);
+                            customfieldelem.AppendChild(consentcount);
 
-                            xern.AppendChild(isrequiredelem);
-                            xern.AppendChild(createdon);
+                            customfieldelem.AppendChild(isrequiredelem);
+                            customfieldelem.AppendChild(createdon);
 
                             // Only this branch writes an updatedon element. Fields created through
                             // the other branches lack it.
                             XmlNode customfieldupdatedon = xmlDoc.CreateNode(XmlNodeType.Element, "updatedon", null);
                             customfieldupdatedon.InnerText = createdon.InnerText;
-                            xern.AppendChild(customfieldupdatedon);
+                            customfieldelem.AppendChild(customfieldupdatedon);
 
                             if (!string.IsNullOrEmpty(defaultValue))
                             {
-                                XmlNode xernDefaultVal = xmlDoc.CreateNode(XmlNodeType.Element, "defaultvalue", null);
-                                xernDefaultVal.InnerText = defaultValue;
-                                xern.AppendChild(xernDefaultVal);
+                                XmlNode defaultvalueelem = xmlDoc.CreateNode(XmlNodeType.Element, "defaultvalue", null);
+                                defaultvalueelem.InnerText = defaultValue;
+                                customfieldelem.AppendChild(defaultvalueelem);
                             }
 
                             if (items != null && items.Count > 0)
@@ -795,7 +795,7 @@ namespace KHelperFunctions
                                     itemelem.InnerText = item;
                                     itemselem.AppendChild(itemelem);
                                 }
-                                xern.AppendChild(itemselem);
+                                customfieldelem.AppendChild(itemselem);
                             }
 
 
@@ -804,7 +804,7 @@ namespace KHelperFunctions
 
                             // New fields go at the front of the list when fields already exist.
                             // The other branches append, so list order is not creation order.
-                            rootNode.PrependChild(xern);
+                            rootNode.PrependChild(customfieldelem);
                           
                             xmlDoc.Save(gdprCustomInfo);
                             KHelper.EncryptFileData(gdprCustomInfo);
@@ -813,9 +813,9 @@ namespace KHelperFunctions
                         }
                         else if (string.IsNullOrEmpty(data))
                         {
-                            XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "fieldlist", null);
+                            XmlNode fieldlistelem = xmlDoc.CreateNode(XmlNodeType.Element, "fieldlist", null);
 
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "customfield", null);
+                            XmlNode customfieldelem = xmlDoc.CreateNode(XmlNodeType.Element, "customfield", null);
 
                             XmlNode customfield = xmlDoc.CreateNode(XmlNodeType.Element, "label", null);
                             customfield.InnerText = field_label;
@@ -833,22 +833,22 @@ namespace KHelperFunctions
                             createdon.InnerText = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
 
-                            xern.AppendChild(customfield);
-                            xern.AppendChild(type);
-                            xern.AppendChild(isconcentelem);
+                            customfieldelem.AppendChild(customfield);
+                            customfieldelem.AppendChild(type);
+                            customfieldelem.AppendChild(isconcentelem);
 
                             XmlNode consentcount = xmlDoc.CreateNode(XmlNodeType.Element, "consents_count", null);
                             consentcount.InnerText = "0";
-                            xern.AppendChild(consentcount);
+                            customfieldelem.AppendChild(consentcount);
 
-                            xern.AppendChild(isrequiredelem);
-                            xern.AppendChild(createdon);
+                            customfieldelem.AppendChild(isrequiredelem);
+                            customfieldelem.AppendChild(createdon);
 
                             if (!string.IsNullOrEmpty(defaultValue))
                             {
-                                XmlNode xernDefaultVal = xmlDoc.CreateNode(XmlNodeType.Element, "defaultvalue", null);
-                                xernDefaultVal.InnerText = defaultValue;
-                                xern.AppendChild(xernDefaultVal);
+                                XmlNode defaultvalueelem = xmlDoc.CreateNode(XmlNodeType.Element, "defaultvalue", null);
+                                defaultvalueelem.InnerText = defaultValue;
+                                customfieldelem.AppendChild(defaultvalueelem);
                             }
 
                             if (items != null && items.Count > 0)
@@ -860,19 +860,19 @@ namespace KHelperFunctions
                                     itemselem2.InnerText = item;
                                     itemselem.AppendChild(itemselem2);
                                 }
-                                xern.AppendChild(itemselem);
+                                customfieldelem.AppendChild(itemselem);
                             }
 
-                            erne.AppendChild(xern);
+                            fieldlistelem.AppendChild(customfieldelem);
 
-                            xmlDoc.AppendChild(erne);
+                            xmlDoc.AppendChild(fieldlistelem);
                             xmlDoc.Save(gdprCustomInfo);
                             KHelper.EncryptFileData(gdprCustomInfo);
                             result = true;
                         }
                         else
                         {
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "customfield", null);
+                            XmlNode customfieldelem = xmlDoc.CreateNode(XmlNodeType.Element, "customfield", null);
 
                             XmlNode customfield = xmlDoc.CreateNode(XmlNodeType.Element, "label", null);
                             customfield.InnerText = field_label;
@@ -890,27 +890,27 @@ namespace KHelperFunctions
                             createdon.InnerText = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
 
-                            xern.AppendChild(customfield);
-                            xern.AppendChild(type);
+                            customfieldelem.AppendChild(customfield);
+                            customfieldelem.AppendChild(type);
 
-                            xern.AppendChild(isconcentelem);
+                            customfieldelem.AppendChild(isconcentelem);
 
 
                             XmlNode consentcount = xmlDoc.CreateNode(XmlNodeType.Element, "consents_count", null);
                             consentcount.InnerText = "0";
-                            xern.AppendChild(consentcount);
+                            customfieldelem.AppendChild(consentcount);
 
 
-                            xern.AppendChild(isrequiredelem);
-                            xern.AppendChild(createdon);
+                            customfieldelem.AppendChild(isrequiredelem);
+                            customfieldelem.AppendChild(createdon);
 
                             
                           
                             if (!string.IsNullOrEmpty(defaultValue))
                             {
-                                XmlNode xernDefaultVal = xmlDoc.CreateNode(XmlNodeType.Element, "defaultvalue", null);
-                                xernDefaultVal.InnerText = defaultValue;
-                                xern.AppendChild(xernDefaultVal);
+                                XmlNode defaultvalueelem = xmlDoc.CreateNode(XmlNodeType.Element, "defaultvalue", null);
+                                defaultvalueelem.InnerText = defaultValue;
+                                customfieldelem.AppendChild(defaultvalueelem);
                             }
 
                             if (items != null && items.Count > 0)
@@ -922,12 +922,12 @@ namespace KHelperFunctions
                                     itemselem2.InnerText = item;
                                     itemselem.AppendChild(itemselem2);
                                 }
-                                xern.AppendChild(itemselem);
+                                customfieldelem.AppendChild(itemselem);
                             }
 
                             XmlNode searelem = xmlDoc.SelectSingleNode("/fieldlist");
                             XmlNode rootNode = xmlDoc.SelectSingleNode("/fieldlist");
-                            rootNode.AppendChild(xern);
+                            rootNode.AppendChild(customfieldelem);
                             xmlDoc.ReplaceChild(rootNode, searelem);
                             xmlDoc.Save(gdprCustomInfo);
                             KHelper.EncryptFileData(gdprCustomInfo);
@@ -941,8 +941,8 @@ namespace KHelperFunctions
                 {
                     XmlDocument xmlDoc = new XmlDocument();
 
-                    XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "fieldlist", null);
-                    XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "customfield", null);
+                    XmlNode fieldlistelem = xmlDoc.CreateNode(XmlNodeType.Element, "fieldlist", null);
+                    XmlNode customfieldelem = xmlDoc.CreateNode(XmlNodeType.Element, "customfield", null);
 
                     XmlNode customfield = xmlDoc.CreateNode(XmlNodeType.Element, "label", null);
                     customfield.InnerText = field_label;
@@ -960,22 +960,22 @@ namespace KHelperFunctions
                     createdon.InnerText = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
 
-                    xern.AppendChild(customfield);
-                    xern.AppendChild(type);
-                    xern.AppendChild(isconcentelem);
+                    customfieldelem.AppendChild(customfield);
+                    customfieldelem.AppendChild(type);
+                    customfieldelem.AppendChild(isconcentelem);
 
                     XmlNode consentcount = xmlDoc.CreateNode(XmlNodeType.Element, "consents_count", null);
                     consentcount.InnerText = "0";
-                    xern.AppendChild(consentcount);
+                    customfieldelem.AppendChild(consentcount);
 
-                    xern.AppendChild(isrequiredelem);
-                    xern.AppendChild(createdon);
+                    customfieldelem.AppendChild(isrequiredelem);
+                    customfieldelem.AppendChild(createdon);
 
                     if (!string.IsNullOrEmpty(defaultValue))
                     {
-                        XmlNode xernDefaultVal = xmlDoc.CreateNode(XmlNodeType.Element, "defaultvalue", null);
-                        xernDefaultVal.InnerText = defaultValue;
-                        xern.AppendChild(xernDefaultVal);
+                        XmlNode defaultvalueelem = xmlDoc.CreateNode(XmlNodeType.Element, "defaultvalue", null);
+                        defaultvalueelem.InnerText = defaultValue;
+                        customfieldelem.AppendChild(defaultvalueelem);
                     }
 
                     if (items != null && items.Count > 0)
@@ -987,11 +987,11 @@ namespace KHelperFunctions
                             itemselem2.InnerText = item;
                             itemselem.AppendChild(itemselem2);
                         }
-                        xern.AppendChild(itemselem);
+                        customfieldelem.AppendChild(itemselem);
                     }
 
-                    erne.AppendChild(xern);
-                    xmlDoc.AppendChild(erne);
+                    fieldlistelem.AppendChild(customfieldelem);
+                    xmlDoc.AppendChild(fieldlistelem);
                     xmlDoc.Save(gdprCustomInfo);
                     KHelper.EncryptFileData(gdprCustomInfo);
                     result = true;
@@ -1027,12 +1027,12 @@ namespace KHelperFunctions
 
                 if (File.Exists(gdprFilePath))
                 {
-                    string strpwd = File.ReadAllText(gdprFilePath);
+                    string data = File.ReadAllText(gdprFilePath);
 
                     string decstrToGDPRDataXml = string.Empty;
                     // The Decrypt result is ignored. A failure leaves the string empty, LoadXml
                     // throws, and strerror carries the exception text.
-                    KSecure.SymmIOS.Decrypt(strpwd, KSecure.Constants.IOSEXCHANGE, out decstrToGDPRDataXml);
+                    KSecure.SymmIOS.Decrypt(data, KSecure.Constants.IOSEXCHANGE, out decstrToGDPRDataXml);
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(decstrToGDPRDataXml);
                     XmlNodeList xmlNodeList = xmlDoc.SelectNodes("/fieldlist/customfield");
@@ -1100,10 +1100,10 @@ namespace KHelperFunctions
 
                 if (File.Exists(GdprFolderPath))
                 {
-                    string strpwd = File.ReadAllText(GdprFolderPath);
+                    string data = File.ReadAllText(GdprFolderPath);
 
                     string decstrToGDPRDataXml = string.Empty;
-                    KSecure.SymmIOS.Decrypt(strpwd, KSecure.Constants.IOSEXCHANGE, out decstrToGDPRDataXml);
+                    KSecure.SymmIOS.Decrypt(data, KSecure.Constants.IOSEXCHANGE, out decstrToGDPRDataXml);
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(decstrToGDPRDataXml);
                     XmlNodeList xmlNodeList = xmlDoc.SelectNodes("/fieldlist/customfield");
@@ -1200,7 +1200,6 @@ namespace KHelperFunctions
                 while(objMySqlDataReader.Read())
                 {
                     strgId = objMySqlDataReader[0].ToString();
-                    var gid = objMySqlDataReader[0].ToString();
                     
                     // A groupinfo element is opened the first time a group id is seen, and the
                     // previous one is closed first unless this is the first group. Members are
@@ -1429,7 +1428,7 @@ namespace KHelperFunctions
                                 }
                             }
 
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "fileinfo", null);
+                            XmlNode fileinfoelem = xmlDoc.CreateNode(XmlNodeType.Element, "fileinfo", null);
 
                             XmlNode useremail = xmlDoc.CreateNode(XmlNodeType.Element, "name", null);
                             useremail.InnerText = name;
@@ -1454,32 +1453,32 @@ namespace KHelperFunctions
                             XmlNode filesizeel = xmlDoc.CreateNode(XmlNodeType.Element, "filesize", null);
                             filesizeel.InnerText = filesize.ToString();
 
-                            xern.AppendChild(useremail);
-                            xern.AppendChild(createdon);
-                            xern.AppendChild(modifeidon);
-                            xern.AppendChild(currentfilepath);
-                            xern.AppendChild(extensionel);
-                            xern.AppendChild(refnoel);
-                            xern.AppendChild(filesizeel);
+                            fileinfoelem.AppendChild(useremail);
+                            fileinfoelem.AppendChild(createdon);
+                            fileinfoelem.AppendChild(modifeidon);
+                            fileinfoelem.AppendChild(currentfilepath);
+                            fileinfoelem.AppendChild(extensionel);
+                            fileinfoelem.AppendChild(refnoel);
+                            fileinfoelem.AppendChild(filesizeel);
 
                             // Only the branch for existing records writes request_ref. Records
                             // made through the other branches get it later from
                             // UpdateFileInfoFromXml when a request_ref is given.
                             XmlNode requestrefel = xmlDoc.CreateNode(XmlNodeType.Element, "request_ref", null);
                             requestrefel.InnerText = request_ref;
-                            xern.AppendChild(requestrefel);
+                            fileinfoelem.AppendChild(requestrefel);
 
                             XmlNode statusel = xmlDoc.CreateNode(XmlNodeType.Element, "status", null);
                             statusel.InnerText = filestatus;
-                            xern.AppendChild(statusel);
+                            fileinfoelem.AppendChild(statusel);
 
                             XmlNode isrequestpendingel = xmlDoc.CreateNode(XmlNodeType.Element, "isrequestpending", null);
                             isrequestpendingel.InnerText = isrequestpending.ToString();
-                            xern.AppendChild(isrequestpendingel);
+                            fileinfoelem.AppendChild(isrequestpendingel);
 
                             XmlNode searelem = xmlDoc.SelectSingleNode("/filelist");
                             XmlNode rootNode = xmlDoc.SelectSingleNode("/filelist");
-                            rootNode.AppendChild(xern);
+                            rootNode.AppendChild(fileinfoelem);
                             xmlDoc.ReplaceChild(rootNode, searelem);
                             xmlDoc.Save(gdprInfopath);
                             KHelper.EncryptFileData(gdprInfopath);
@@ -1488,9 +1487,9 @@ namespace KHelperFunctions
                         }
                         else if (string.IsNullOrEmpty(data))
                         {
-                            XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "filelist", null);
+                            XmlNode filelistelem = xmlDoc.CreateNode(XmlNodeType.Element, "filelist", null);
 
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "fileinfo", null);
+                            XmlNode fileinfoelem = xmlDoc.CreateNode(XmlNodeType.Element, "fileinfo", null);
 
                             XmlNode useremail = xmlDoc.CreateNode(XmlNodeType.Element, "name", null);
                             useremail.InnerText = name;
@@ -1514,25 +1513,25 @@ namespace KHelperFunctions
                             filesizeel.InnerText = filesize.ToString();
 
 
-                            xern.AppendChild(useremail);
-                            xern.AppendChild(createdon);
-                            xern.AppendChild(modifeidon);
-                            xern.AppendChild(currentfilepath);
-                            xern.AppendChild(extensionel);
-                            xern.AppendChild(refnoel);
-                            xern.AppendChild(filesizeel);
+                            fileinfoelem.AppendChild(useremail);
+                            fileinfoelem.AppendChild(createdon);
+                            fileinfoelem.AppendChild(modifeidon);
+                            fileinfoelem.AppendChild(currentfilepath);
+                            fileinfoelem.AppendChild(extensionel);
+                            fileinfoelem.AppendChild(refnoel);
+                            fileinfoelem.AppendChild(filesizeel);
 
                             XmlNode statusel = xmlDoc.CreateNode(XmlNodeType.Element, "status", null);
                             statusel.InnerText = filestatus;
-                            xern.AppendChild(statusel);
+                            fileinfoelem.AppendChild(statusel);
 
 
                             XmlNode isrequestpendingel = xmlDoc.CreateNode(XmlNodeType.Element, "isrequestpending", null);
                             isrequestpendingel.InnerText = isrequestpending.ToString();
-                            xern.AppendChild(isrequestpendingel);
+                            fileinfoelem.AppendChild(isrequestpendingel);
 
-                            erne.AppendChild(xern);
-                            xmlDoc.AppendChild(erne);
+                            filelistelem.AppendChild(fileinfoelem);
+                            xmlDoc.AppendChild(filelistelem);
                             xmlDoc.Save(gdprInfopath);
                             KHelper.EncryptFileData(gdprInfopath);
                             result = true;
@@ -1540,7 +1539,7 @@ namespace KHelperFunctions
                         else
                         {
 
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "fileinfo", null);
+                            XmlNode fileinfoelem = xmlDoc.CreateNode(XmlNodeType.Element, "fileinfo", null);
 
                             XmlNode useremail = xmlDoc.CreateNode(XmlNodeType.Element, "name", null);
                             useremail.InnerText = name;
@@ -1564,27 +1563,27 @@ namespace KHelperFunctions
                             filesizeel.InnerText = filesize.ToString();
 
 
-                            xern.AppendChild(useremail);
-                            xern.AppendChild(createdon);
-                            xern.AppendChild(modifeidon);
-                            xern.AppendChild(currentfilepath);
-                            xern.AppendChild(extensionel);
-                            xern.AppendChild(refnoel);
-                            xern.AppendChild(filesizeel);
+                            fileinfoelem.AppendChild(useremail);
+                            fileinfoelem.AppendChild(createdon);
+                            fileinfoelem.AppendChild(modifeidon);
+                            fileinfoelem.AppendChild(currentfilepath);
+                            fileinfoelem.AppendChild(extensionel);
+                            fileinfoelem.AppendChild(refnoel);
+                            fileinfoelem.AppendChild(filesizeel);
 
                             XmlNode statusel = xmlDoc.CreateNode(XmlNodeType.Element, "status", null);
                             statusel.InnerText = filestatus;
-                            xern.AppendChild(statusel);
+                            fileinfoelem.AppendChild(statusel);
 
 
                             XmlNode isrequestpendingel = xmlDoc.CreateNode(XmlNodeType.Element, "isrequestpending", null);
                             isrequestpendingel.InnerText = isrequestpending.ToString();
-                            xern.AppendChild(isrequestpendingel);
+                            fileinfoelem.AppendChild(isrequestpendingel);
 
 
                             XmlNode searelem = xmlDoc.SelectSingleNode("/filelist");
                             XmlNode rootNode = xmlDoc.SelectSingleNode("/filelist");
-                            rootNode.AppendChild(xern);
+                            rootNode.AppendChild(fileinfoelem);
                             xmlDoc.ReplaceChild(rootNode, searelem);
                             xmlDoc.Save(gdprInfopath);
                             KHelper.EncryptFileData(gdprInfopath);
@@ -1599,8 +1598,8 @@ namespace KHelperFunctions
                 {
                     XmlDocument xmlDoc = new XmlDocument();
 
-                    XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "filelist", null);
-                    XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "fileinfo", null);
+                    XmlNode filelistelem = xmlDoc.CreateNode(XmlNodeType.Element, "filelist", null);
+                    XmlNode fileinfoelem = xmlDoc.CreateNode(XmlNodeType.Element, "fileinfo", null);
 
                     XmlNode useremail = xmlDoc.CreateNode(XmlNodeType.Element, "name", null);
                     useremail.InnerText = name;
@@ -1624,25 +1623,25 @@ namespace KHelperFunctions
                     filesizeel.InnerText = filesize.ToString();
 
 
-                    xern.AppendChild(useremail);
-                    xern.AppendChild(createdon);
-                    xern.AppendChild(modifeidon);
-                    xern.AppendChild(currentfilepath);
-                    xern.AppendChild(extensionel);
-                    xern.AppendChild(refnoel);
-                    xern.AppendChild(filesizeel);
+                    fileinfoelem.AppendChild(useremail);
+                    fileinfoelem.AppendChild(createdon);
+                    fileinfoelem.AppendChild(modifeidon);
+                    fileinfoelem.AppendChild(currentfilepath);
+                    fileinfoelem.AppendChild(extensionel);
+                    fileinfoelem.AppendChild(refnoel);
+                    fileinfoelem.AppendChild(filesizeel);
 
                     XmlNode statusel = xmlDoc.CreateNode(XmlNodeType.Element, "status", null);
                     statusel.InnerText = filestatus;
-                    xern.AppendChild(statusel);
+                    fileinfoelem.AppendChild(statusel);
 
 
                     XmlNode isrequestpendingel = xmlDoc.CreateNode(XmlNodeType.Element, "isrequestpending", null);
                     isrequestpendingel.InnerText = isrequestpending.ToString();
-                    xern.AppendChild(isrequestpendingel);
+                    fileinfoelem.AppendChild(isrequestpendingel);
 
-                    erne.AppendChild(xern);
-                    xmlDoc.AppendChild(erne);
+                    filelistelem.AppendChild(fileinfoelem);
+                    xmlDoc.AppendChild(filelistelem);
                     xmlDoc.Save(gdprInfopath);
                     KHelper.EncryptFileData(gdprInfopath);
                     result = true;
@@ -1771,39 +1770,39 @@ namespace KHelperFunctions
 
                                     bool valueUpdated = false;
                                     filepresent = true;
-                                    XmlNode xernstatus = updatenode.SelectSingleNode("status");
-                                    XmlNode xernstatussearch = updatenode.SelectSingleNode("status");
+                                    XmlNode statuselem = updatenode.SelectSingleNode("status");
+                                    XmlNode statuselemsearch = updatenode.SelectSingleNode("status");
                                     // Status is updated only when the element already exists. A
                                     // missing status element is not created.
-                                    if (xernstatus != null && !string.IsNullOrEmpty(filestatus))
+                                    if (statuselem != null && !string.IsNullOrEmpty(filestatus))
                                     {
-                                        xernstatus.InnerText = filestatus;
-                                        updatenode.ReplaceChild(xernstatus, xernstatussearch);
+                                        statuselem.InnerText = filestatus;
+                                        updatenode.ReplaceChild(statuselem, statuselemsearch);
                                         valueUpdated = true;
                                     }
 
                                     if (!string.IsNullOrEmpty(name))
                                     {
-                                        XmlNode xernname = updatenode.SelectSingleNode("name");
-                                        XmlNode xernnamesearch = updatenode.SelectSingleNode("name");
+                                        XmlNode nameelem = updatenode.SelectSingleNode("name");
+                                        XmlNode nameelemsearch = updatenode.SelectSingleNode("name");
 
-                                        if (xernname != null)
+                                        if (nameelem != null)
                                         {
-                                            xernname.InnerText = name;
-                                            updatenode.ReplaceChild(xernname, xernnamesearch);
+                                            nameelem.InnerText = name;
+                                            updatenode.ReplaceChild(nameelem, nameelemsearch);
                                             valueUpdated = true;
                                         }
                                     }
 
                                     if (!string.IsNullOrEmpty(extension))
                                     {
-                                        XmlNode xernname = updatenode.SelectSingleNode("extension");
-                                        XmlNode xernnamesearch = updatenode.SelectSingleNode("extension");
+                                        XmlNode extensionelem = updatenode.SelectSingleNode("extension");
+                                        XmlNode extensionelemsearch = updatenode.SelectSingleNode("extension");
 
-                                        if (xernname != null)
+                                        if (extensionelem != null)
                                         {
-                                            xernname.InnerText = extension;
-                                            updatenode.ReplaceChild(xernname, xernnamesearch);
+                                            extensionelem.InnerText = extension;
+                                            updatenode.ReplaceChild(extensionelem, extensionelemsearch);
                                             valueUpdated = true;
                                         }
                                     }
@@ -1813,26 +1812,26 @@ namespace KHelperFunctions
                                     // current culture.
                                     if (filesize != 0)
                                     {
-                                        XmlNode xernfilesize = updatenode.SelectSingleNode("filesize");
-                                        XmlNode xernfilesizesearch = updatenode.SelectSingleNode("filesize");
+                                        XmlNode filesizeelem = updatenode.SelectSingleNode("filesize");
+                                        XmlNode filesizeelemsearch = updatenode.SelectSingleNode("filesize");
 
-                                        if (xernfilesize != null)
+                                        if (filesizeelem != null)
                                         {
-                                            xernfilesize.InnerText = filesize.ToString();
-                                            updatenode.ReplaceChild(xernfilesize, xernfilesizesearch);
+                                            filesizeelem.InnerText = filesize.ToString();
+                                            updatenode.ReplaceChild(filesizeelem, filesizeelemsearch);
                                             valueUpdated = true;
                                         }
                                     }
 
                                     if (!string.IsNullOrEmpty(request_ref))
                                     {
-                                        XmlNode xernfilesizeelem = updatenode.SelectSingleNode("request_ref");
-                                        XmlNode xernfilesizeelemsearch = updatenode.SelectSingleNode("request_ref");
+                                        XmlNode requestrefelem = updatenode.SelectSingleNode("request_ref");
+                                        XmlNode requestrefelemsearch = updatenode.SelectSingleNode("request_ref");
 
-                                        if (xernfilesizeelem != null)
+                                        if (requestrefelem != null)
                                         {
-                                            xernfilesizeelem.InnerText = request_ref;
-                                            updatenode.ReplaceChild(xernfilesizeelem, xernfilesizeelemsearch);
+                                            requestrefelem.InnerText = request_ref;
+                                            updatenode.ReplaceChild(requestrefelem, requestrefelemsearch);
                                             valueUpdated = true;
                                         }
                                         else
@@ -1840,9 +1839,9 @@ namespace KHelperFunctions
                                             // Adding a missing request_ref does not set
                                             // valueUpdated. The save still happens, because the
                                             // isrequestpending step below always sets it.
-                                            XmlNode xernfilesizeelemnode = xmlDoc.CreateNode(XmlNodeType.Element, "request_ref", null);
-                                            xernfilesizeelemnode.InnerText = request_ref;
-                                            updatenode.AppendChild(xernfilesizeelemnode);
+                                            XmlNode requestrefelemnode = xmlDoc.CreateNode(XmlNodeType.Element, "request_ref", null);
+                                            requestrefelemnode.InnerText = request_ref;
+                                            updatenode.AppendChild(requestrefelemnode);
                                         }
                                     }
 
@@ -2046,11 +2045,11 @@ namespace KHelperFunctions
                                 }
                             }
 
-                            XmlNode xern = CreateCompanyNode(xmlDoc, name, companyurl, companylogo);
+                            XmlNode companyelem = CreateCompanyNode(xmlDoc, name, companyurl, companylogo);
 
                             xmlDoc.SelectSingleNode("/companylist");
                             XmlNode rootNode2 = xmlDoc.SelectSingleNode("/companylist");
-                            rootNode2.AppendChild(xern);
+                            rootNode2.AppendChild(companyelem);
                             // Replacing the root with itself leaves the document unchanged. The
                             // append on the line above has already modified it in place.
                             xmlDoc.ReplaceChild(rootNode2, rootNode2);
@@ -2060,13 +2059,13 @@ namespace KHelperFunctions
                         }
                         else if (string.IsNullOrEmpty(data))
                         {
-                            XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "companylist", null);
+                            XmlNode companylistelem = xmlDoc.CreateNode(XmlNodeType.Element, "companylist", null);
 
-                            XmlNode xern = CreateCompanyNode(xmlDoc, name, companyurl, companylogo);
+                            XmlNode companyelem = CreateCompanyNode(xmlDoc, name, companyurl, companylogo);
 
-                            erne.AppendChild(xern);
+                            companylistelem.AppendChild(companyelem);
 
-                            xmlDoc.AppendChild(erne);
+                            xmlDoc.AppendChild(companylistelem);
                             xmlToSave = xmlDoc.InnerXml;
                             successWhenAdding = true;
                         }
@@ -2075,11 +2074,11 @@ namespace KHelperFunctions
 
                             // This branch handles data that decrypted to a document with a
                             // companylist root but no company children.
-                            XmlNode xern = CreateCompanyNode(xmlDoc, name, companyurl, companylogo);
+                            XmlNode companyelem = CreateCompanyNode(xmlDoc, name, companyurl, companylogo);
 
                             xmlDoc.SelectSingleNode("/companylist");
                             XmlNode rootNode2 = xmlDoc.SelectSingleNode("/companylist");
-                            rootNode2.AppendChild(xern);
+                            rootNode2.AppendChild(companyelem);
                             xmlDoc.ReplaceChild(rootNode2, rootNode2);
                             xmlToSave = xmlDoc.InnerXml;
 
@@ -2141,11 +2140,11 @@ namespace KHelperFunctions
                     }
                     XmlDocument xmlDoc = new XmlDocument();
 
-                    XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "companylist", null);
-                    XmlNode xern = CreateCompanyNode(xmlDoc, name, companyurl, companylogo);
+                    XmlNode companylistelem = xmlDoc.CreateNode(XmlNodeType.Element, "companylist", null);
+                    XmlNode companyelem = CreateCompanyNode(xmlDoc, name, companyurl, companylogo);
 
-                    erne.AppendChild(xern);
-                    xmlDoc.AppendChild(erne);
+                    companylistelem.AppendChild(companyelem);
+                    xmlDoc.AppendChild(companylistelem);
 
                     string xml = KSecure.SymmIOS.Encrypt(xmlDoc.InnerXml, KSecure.Constants.IOSEXCHANGE);
                     byte[] strData = System.Text.Encoding.UTF8.GetBytes(xml);
@@ -2209,10 +2208,10 @@ namespace KHelperFunctions
         /// </summary>
         public static XmlNode CreateCompanyNode(XmlDocument xmlDoc, string name, string companyurl, string companylogo)
         {
-            XmlNode xern = null;
+            XmlNode companyelem = null;
             try
             {
-                xern = xmlDoc.CreateNode(XmlNodeType.Element, "company", null);
+                companyelem = xmlDoc.CreateNode(XmlNodeType.Element, "company", null);
 
                 XmlNode useremail = xmlDoc.CreateNode(XmlNodeType.Element, "companyname", null);
                 useremail.InnerText = name;
@@ -2223,15 +2222,15 @@ namespace KHelperFunctions
                 XmlNode companylognode = xmlDoc.CreateNode(XmlNodeType.Element, "companylogo", null);
                 companylognode.InnerText = companylogo;
 
-                xern.AppendChild(useremail);
-                xern.AppendChild(username);
-                xern.AppendChild(companylognode);
+                companyelem.AppendChild(useremail);
+                companyelem.AppendChild(username);
+                companyelem.AppendChild(companylognode);
             }
             catch (Exception ex)
             {
                 KHelper.fnCaptureExceptionToLogs("KhelperFunctions", "Application", System.Reflection.MethodInfo.GetCurrentMethod().ToString(), ex);
             }
-            return xern;
+            return companyelem;
         }
 
         /// <summary>
@@ -2358,7 +2357,7 @@ namespace KHelperFunctions
                         if (xmlNodeList != null && xmlNodeList.Count > 0)
                         {
                           
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "note", null);
+                            XmlNode noteelem = xmlDoc.CreateNode(XmlNodeType.Element, "note", null);
 
                             XmlNode NoteSubjectel = xmlDoc.CreateNode(XmlNodeType.Element, "subject", null);
                             NoteSubjectel.InnerText = NoteSubject;
@@ -2376,16 +2375,16 @@ namespace KHelperFunctions
                             isinternalel.InnerText = isinternal.ToString();
 
 
-                            xern.AppendChild(NoteSubjectel);
-                            xern.AppendChild(createdon);
-                            xern.AppendChild(Noterefel);
-                            xern.AppendChild(Notewriterel);
-                            xern.AppendChild(isinternalel);
+                            noteelem.AppendChild(NoteSubjectel);
+                            noteelem.AppendChild(createdon);
+                            noteelem.AppendChild(Noterefel);
+                            noteelem.AppendChild(Notewriterel);
+                            noteelem.AppendChild(isinternalel);
 
 
                             xmlDoc.SelectSingleNode("/notes");
                             XmlNode rootNode = xmlDoc.SelectSingleNode("/notes");
-                            rootNode.AppendChild(xern);
+                            rootNode.AppendChild(noteelem);
                             // Replacing the root with itself has no effect. The append has already
                             // modified the document in place.
                             xmlDoc.ReplaceChild(rootNode, rootNode);
@@ -2397,9 +2396,9 @@ namespace KHelperFunctions
                         }
                         else if (string.IsNullOrEmpty(data))
                         {
-                            XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "notes", null);
+                            XmlNode noteselem = xmlDoc.CreateNode(XmlNodeType.Element, "notes", null);
 
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "note", null);
+                            XmlNode noteelem = xmlDoc.CreateNode(XmlNodeType.Element, "note", null);
 
                             XmlNode NoteSubjectel = xmlDoc.CreateNode(XmlNodeType.Element, "subject", null);
                             NoteSubjectel.InnerText = NoteSubject;
@@ -2417,15 +2416,15 @@ namespace KHelperFunctions
                             isinternalel.InnerText = isinternal.ToString();
 
 
-                            xern.AppendChild(NoteSubjectel);
-                            xern.AppendChild(createdon);
-                            xern.AppendChild(Noterefel);
-                            xern.AppendChild(Notewriterel);
-                            xern.AppendChild(isinternalel);
+                            noteelem.AppendChild(NoteSubjectel);
+                            noteelem.AppendChild(createdon);
+                            noteelem.AppendChild(Noterefel);
+                            noteelem.AppendChild(Notewriterel);
+                            noteelem.AppendChild(isinternalel);
 
 
-                            erne.AppendChild(xern);
-                            xmlDoc.AppendChild(erne);
+                            noteselem.AppendChild(noteelem);
+                            xmlDoc.AppendChild(noteselem);
                             xmlDoc.Save(gdprInfopath);
                             KHelper.EncryptFileData(gdprInfopath);
                             result = true;
@@ -2433,7 +2432,7 @@ namespace KHelperFunctions
                         else
                         {
 
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "note", null);
+                            XmlNode noteelem = xmlDoc.CreateNode(XmlNodeType.Element, "note", null);
 
                             XmlNode NoteSubjectel = xmlDoc.CreateNode(XmlNodeType.Element, "subject", null);
                             NoteSubjectel.InnerText = NoteSubject;
@@ -2451,15 +2450,15 @@ namespace KHelperFunctions
                             isinternalel.InnerText = isinternal.ToString();
 
 
-                            xern.AppendChild(NoteSubjectel);
-                            xern.AppendChild(createdon);
-                            xern.AppendChild(Noterefel);
-                            xern.AppendChild(Notewriterel);
-                            xern.AppendChild(isinternalel);
+                            noteelem.AppendChild(NoteSubjectel);
+                            noteelem.AppendChild(createdon);
+                            noteelem.AppendChild(Noterefel);
+                            noteelem.AppendChild(Notewriterel);
+                            noteelem.AppendChild(isinternalel);
 
                             xmlDoc.SelectSingleNode("/notes");
                             XmlNode rootNode = xmlDoc.SelectSingleNode("/notes");
-                            rootNode.AppendChild(xern);
+                            rootNode.AppendChild(noteelem);
                             xmlDoc.ReplaceChild(rootNode, rootNode);
                           
                             xmlDoc.Save(gdprInfopath);
@@ -2475,8 +2474,8 @@ namespace KHelperFunctions
                 {
                     XmlDocument xmlDoc = new XmlDocument();
 
-                    XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "notes", null);
-                    XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "note", null);
+                    XmlNode noteselem = xmlDoc.CreateNode(XmlNodeType.Element, "notes", null);
+                    XmlNode noteelem = xmlDoc.CreateNode(XmlNodeType.Element, "note", null);
 
                     XmlNode NoteSubjectel = xmlDoc.CreateNode(XmlNodeType.Element, "subject", null);
                     NoteSubjectel.InnerText = NoteSubject;
@@ -2493,14 +2492,14 @@ namespace KHelperFunctions
                     XmlNode isinternalel = xmlDoc.CreateNode(XmlNodeType.Element, "isinternal", null);
                     isinternalel.InnerText = isinternal.ToString();
 
-                    xern.AppendChild(NoteSubjectel);
-                    xern.AppendChild(createdon);
-                    xern.AppendChild(Noterefel);
-                    xern.AppendChild(Notewriterel);
-                    xern.AppendChild(isinternalel);
+                    noteelem.AppendChild(NoteSubjectel);
+                    noteelem.AppendChild(createdon);
+                    noteelem.AppendChild(Noterefel);
+                    noteelem.AppendChild(Notewriterel);
+                    noteelem.AppendChild(isinternalel);
 
-                    erne.AppendChild(xern);
-                    xmlDoc.AppendChild(erne);
+                    noteselem.AppendChild(noteelem);
+                    xmlDoc.AppendChild(noteselem);
                     // XmlDocument.Save does not create folders, so the Notes subfolder must
                     // already exist when the file is first created.
                     xmlDoc.Save(gdprInfopath);
@@ -2587,7 +2586,7 @@ namespace KHelperFunctions
                         if (xmlNodeList != null && xmlNodeList.Count > 0)
                         {
 
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "request", null);
+                            XmlNode requestelem = xmlDoc.CreateNode(XmlNodeType.Element, "request", null);
 
                             XmlNode requestSubjectel = xmlDoc.CreateNode(XmlNodeType.Element, "subject", null);
                             requestSubjectel.InnerText = requestSubject;
@@ -2609,17 +2608,17 @@ namespace KHelperFunctions
 
 
                             // Do not reorder these appends. Status must remain the sixth child.
-                            xern.AppendChild(requestSubjectel);
-                            xern.AppendChild(createdon);
-                            xern.AppendChild(requestrefel);
-                            xern.AppendChild(requesterel);
-                            xern.AppendChild(requesttypeel);
-                            xern.AppendChild(requeststatusel);
+                            requestelem.AppendChild(requestSubjectel);
+                            requestelem.AppendChild(createdon);
+                            requestelem.AppendChild(requestrefel);
+                            requestelem.AppendChild(requesterel);
+                            requestelem.AppendChild(requesttypeel);
+                            requestelem.AppendChild(requeststatusel);
 
 
                             xmlDoc.SelectSingleNode("/requests");
                             XmlNode rootNode = xmlDoc.SelectSingleNode("/requests");
-                            rootNode.AppendChild(xern);
+                            rootNode.AppendChild(requestelem);
                             xmlDoc.ReplaceChild(rootNode, rootNode);
                            
                             xmlDoc.Save(gdprInfopath);
@@ -2629,9 +2628,9 @@ namespace KHelperFunctions
                         }
                         else if (string.IsNullOrEmpty(data))
                         {
-                            XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "requests", null);
+                            XmlNode requestselem = xmlDoc.CreateNode(XmlNodeType.Element, "requests", null);
 
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "request", null);
+                            XmlNode requestelem = xmlDoc.CreateNode(XmlNodeType.Element, "request", null);
 
                             XmlNode requestSubjectel = xmlDoc.CreateNode(XmlNodeType.Element, "subject", null);
                             requestSubjectel.InnerText = requestSubject;
@@ -2652,16 +2651,16 @@ namespace KHelperFunctions
                             requeststatusel.InnerText = requestStatus;
 
 
-                            xern.AppendChild(requestSubjectel);
-                            xern.AppendChild(createdon);
-                            xern.AppendChild(requestrefel);
-                            xern.AppendChild(requesterel);
-                            xern.AppendChild(requesttypeel);
-                            xern.AppendChild(requeststatusel);
+                            requestelem.AppendChild(requestSubjectel);
+                            requestelem.AppendChild(createdon);
+                            requestelem.AppendChild(requestrefel);
+                            requestelem.AppendChild(requesterel);
+                            requestelem.AppendChild(requesttypeel);
+                            requestelem.AppendChild(requeststatusel);
 
 
-                            erne.AppendChild(xern);
-                            xmlDoc.AppendChild(erne);
+                            requestselem.AppendChild(requestelem);
+                            xmlDoc.AppendChild(requestselem);
                             xmlDoc.Save(gdprInfopath);
                             KHelper.EncryptFileData(gdprInfopath);
                             result = true;
@@ -2669,7 +2668,7 @@ namespace KHelperFunctions
                         else
                         {
 
-                            XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "request", null);
+                            XmlNode requestelem = xmlDoc.CreateNode(XmlNodeType.Element, "request", null);
 
                             XmlNode requestSubjectel = xmlDoc.CreateNode(XmlNodeType.Element, "subject", null);
                             requestSubjectel.InnerText = requestSubject;
@@ -2690,16 +2689,16 @@ namespace KHelperFunctions
                             requeststatusel.InnerText = requestStatus;
 
 
-                            xern.AppendChild(requestSubjectel);
-                            xern.AppendChild(createdon);
-                            xern.AppendChild(requestrefel);
-                            xern.AppendChild(requesterel);
-                            xern.AppendChild(requesttypeel);
-                            xern.AppendChild(requeststatusel);
+                            requestelem.AppendChild(requestSubjectel);
+                            requestelem.AppendChild(createdon);
+                            requestelem.AppendChild(requestrefel);
+                            requestelem.AppendChild(requesterel);
+                            requestelem.AppendChild(requesttypeel);
+                            requestelem.AppendChild(requeststatusel);
 
                             xmlDoc.SelectSingleNode("/requests");
                             XmlNode rootNode = xmlDoc.SelectSingleNode("/requests");
-                            rootNode.AppendChild(xern);
+                            rootNode.AppendChild(requestelem);
                             xmlDoc.ReplaceChild(rootNode, rootNode);
                            
                             xmlDoc.Save(gdprInfopath);
@@ -2715,8 +2714,8 @@ namespace KHelperFunctions
                 {
                     XmlDocument xmlDoc = new XmlDocument();
 
-                    XmlNode erne = xmlDoc.CreateNode(XmlNodeType.Element, "requests", null);
-                    XmlNode xern = xmlDoc.CreateNode(XmlNodeType.Element, "request", null);
+                    XmlNode requestselem = xmlDoc.CreateNode(XmlNodeType.Element, "requests", null);
+                    XmlNode requestelem = xmlDoc.CreateNode(XmlNodeType.Element, "request", null);
 
                     XmlNode requestSubjectel = xmlDoc.CreateNode(XmlNodeType.Element, "subject", null);
                     requestSubjectel.InnerText = requestSubject;
@@ -2738,15 +2737,15 @@ namespace KHelperFunctions
 
 
                     // The same order must hold when a new file is created.
-                    xern.AppendChild(requestSubjectel);
-                    xern.AppendChild(createdon);
-                    xern.AppendChild(requestrefel);
-                    xern.AppendChild(requesterel);
-                    xern.AppendChild(requesttypeel);
-                    xern.AppendChild(requestrefsel);
+                    requestelem.AppendChild(requestSubjectel);
+                    requestelem.AppendChild(createdon);
+                    requestelem.AppendChild(requestrefel);
+                    requestelem.AppendChild(requesterel);
+                    requestelem.AppendChild(requesttypeel);
+                    requestelem.AppendChild(requestrefsel);
 
-                    erne.AppendChild(xern);
-                    xmlDoc.AppendChild(erne);
+                    requestselem.AppendChild(requestelem);
+                    xmlDoc.AppendChild(requestselem);
                     // Like Notes, the Requests subfolder must exist before the first Save.
                     xmlDoc.Save(gdprInfopath);
                     KHelper.EncryptFileData(gdprInfopath);
@@ -2831,11 +2830,11 @@ namespace KHelperFunctions
             {
                 if (File.Exists(sGDPRRequestsXML))
                 {
-                    string strpwd = File.ReadAllText(sGDPRRequestsXML);
+                    string data = File.ReadAllText(sGDPRRequestsXML);
                     string decstrToGDPRDataXml = string.Empty;
                     // The Decrypt result is not checked. If decryption fails, the output string
                     // stays empty and LoadXml throws, which the catch turns into strerror.
-                    KSecure.SymmIOS.Decrypt(strpwd, KSecure.Constants.IOSEXCHANGE, out decstrToGDPRDataXml);
+                    KSecure.SymmIOS.Decrypt(data, KSecure.Constants.IOSEXCHANGE, out decstrToGDPRDataXml);
 
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(decstrToGDPRDataXml);
