@@ -47,18 +47,18 @@ namespace KHelperFunctions
                         {
                             xmldocLoginids.LoadXml(dataQR);
                         }
-                        XmlNodeList ple = xmldocLoginids.SelectNodes("/twofactorauthentication/deviceinfo");
-                        if (ple.Count > 0)
+                        XmlNodeList nodeList = xmldocLoginids.SelectNodes("/twofactorauthentication/deviceinfo");
+                        if (nodeList.Count > 0)
                         {
-                            for (int i = 0; i < ple.Count; i++)
+                            for (int i = 0; i < nodeList.Count; i++)
                             {
-                                XmlNode e = ple.Item(i);
-                                if (e.SelectSingleNode("secret") != null)
+                                XmlNode node = nodeList.Item(i);
+                                if (node.SelectSingleNode("secret") != null)
                                 {
-                                    if (e.SelectSingleNode("lid") != null)
+                                    if (node.SelectSingleNode("lid") != null)
                                     {
-                                        string secretKey = e.SelectSingleNode("secret").InnerText;
-                                        if (string.Compare(e.SelectSingleNode("lid").InnerText, strLoginID, StringComparison.OrdinalIgnoreCase) == 0)
+                                        string secretKey = node.SelectSingleNode("secret").InnerText;
+                                        if (string.Compare(node.SelectSingleNode("lid").InnerText, strLoginID, StringComparison.OrdinalIgnoreCase) == 0)
                                         {
                                             lidPresentInfile = true;
                                             if (tfa.ValidateTwoFactorPIN(secretKey, strOTP, false))
@@ -110,7 +110,7 @@ namespace KHelperFunctions
             List<string> list = new List<string>();
             bool is2FAEnabled = false;
             bool isSMSTypeEnabled = false;
-            string mob = string.Empty;
+            string mobileNumber = string.Empty;
             try
             {
                 string filepath = Path.Combine(strKeysIndividualFolder, strLoginID + "_2fa.txt");
@@ -136,7 +136,7 @@ namespace KHelperFunctions
                                         if (node.SelectSingleNode("twofatype") != null && node.SelectSingleNode("twofatype").InnerText.Equals("SMS"))
                                         {
                                             isSMSTypeEnabled = true;
-                                            mob = node.SelectSingleNode("devicename").InnerText;
+                                            mobileNumber = node.SelectSingleNode("devicename").InnerText;
                                         }
                                         is2FAEnabled = true;
                                     }
@@ -154,7 +154,7 @@ namespace KHelperFunctions
             }
             list.Add(is2FAEnabled.ToString());
             list.Add(isSMSTypeEnabled.ToString());
-            list.Add(mob);
+            list.Add(mobileNumber);
             return list;
         }
         public static bool fnCheckIfTheDeviceIsPaired(string strKeysIndividualFolder, string strLoginID,string devidp,out string strErrorMessage)
@@ -277,10 +277,10 @@ namespace KHelperFunctions
                 if (kManager.FileExists(filepath))
                 {
                     string twoFAFile = kManager.ReadAllText(filepath);
-                    string encryptedFile = string.Empty;
-                    SymmIOS.Decrypt(twoFAFile, Constants.IOSEXCHANGE,out encryptedFile);
+                    string data = string.Empty;
+                    SymmIOS.Decrypt(twoFAFile, Constants.IOSEXCHANGE,out data);
                     XmlDocument xmldocLoginids = new XmlDocument();
-                    xmldocLoginids.LoadXml(encryptedFile);
+                    xmldocLoginids.LoadXml(data);
                     XmlNodeList nodeList = xmldocLoginids.SelectNodes("/twofactorauthentication/deviceinfo");
                     if (nodeList.Count > 0)
                     {
@@ -324,9 +324,7 @@ namespace KHelperFunctions
         {
             try
             {
-                string key = string.Empty;
-                key= KHelper.fnRandomString(20, true);
-                return key;
+                return KHelper.fnRandomString(20, true);
             }
             catch (Exception ex)
             {
@@ -340,7 +338,7 @@ namespace KHelperFunctions
         {
             TwoFAFilePath = "";
             strError = "";
-            bool isRead = false;
+            bool isGenerated = false;
             try
             {
                 KHelper.fnCaptureInfoToLogs("strKeysIndividualFolder: " + strKeysIndividualFolder);
@@ -351,14 +349,14 @@ namespace KHelperFunctions
                 TwoFAFilePath = Path.Combine(strKeysIndividualFolder, strLoginID + "_2fatemp.txt");
                 DBKeyManager keyManager = new DBKeyManager();
                 keyManager.WriteAllText(TwoFAFilePath, encryptedSecurityKey);
-                isRead = true;
+                isGenerated = true;
             }
             catch (Exception ex)
             {
                 KHelper.fnCaptureExceptionToLogs("TwoFactorFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
                 strError = "Unable to generate 2FA";
             }
-            return isRead;
+            return isGenerated;
         }
 
         public static bool fnPairDevice(string strKeysIndividualFolder, string strLoginID, string deviceId, string deviceName, string strQRdata, string strService, out string strError,string TwoFAtype="APP")
@@ -549,8 +547,7 @@ namespace KHelperFunctions
                                     string strdeviceid = node["deviceid"].InnerText;
                                     if (node["twofatype"] != null)
                                     {
-                                        string strdevicetype = node["twofatype"].InnerText;
-                                        dv.twofatype = strdevicetype;
+                                        dv.twofatype = node["twofatype"].InnerText;
                                     }
                                     else
                                     {
@@ -582,18 +579,18 @@ namespace KHelperFunctions
             strError = string.Empty;
             try
             {
-                string secr = GenerateKey();
+                string secret = GenerateKey();
                 string filepath = Path.Combine(strKeysIndividualFolder, loginid + "_2faMob.txt");
                 KParameterXmlGenerator kparameterXml = new KParameterXmlGenerator();
                 kparameterXml.fnAddParameter("lid", loginid);
                 kparameterXml.fnAddParameter("phone", phone);
-                kparameterXml.fnAddParameter("secret", secr);
+                kparameterXml.fnAddParameter("secret", secret);
                 string data = "<twofactorauthenticationsms>" + kparameterXml.fnGetXml() + "</twofactorauthenticationsms>";
                 DBKeyManager keyManager = new DBKeyManager();
                 string encrypteddata = SymmIOS.Encrypt(data, Constants.IOSEXCHANGE);
                 keyManager.WriteAllText(filepath, encrypteddata);
                 TwoFactorAuthenticator tfa = new TwoFactorAuthenticator();
-                string pin = tfa.GetCurrentPIN(secr, false);
+                string pin = tfa.GetCurrentPIN(secret, false);
                 string strSms = "OTP for device pairing is " + pin + ". This OTP is valid for 5 minutes. OTP is confidential. Please do not share it with anyone.";
                 KHelper.fnCaptureInfoToLogs("Sending device pairing OTP to " + phone);
                 isSmsSent = SendSMS.sendSMS_for2FA(phone, strSms);
@@ -638,11 +635,11 @@ namespace KHelperFunctions
 
                                     {
                                         string secret = node.SelectSingleNode("secret").InnerText;
-                                        string mbno = node.SelectSingleNode("deviceid").InnerText;
+                                        string mobileNumber = node.SelectSingleNode("deviceid").InnerText;
                                         TwoFactorAuthenticator tfa = new TwoFactorAuthenticator();
                                         string pin = tfa.GetCurrentPIN(secret, false);
                                         string strSMS = "Verification code for Quatefen manager login is " + pin + ". This verification code is valid for 5 minutes. Verification code is confidential. Please do not share it with anyone.";
-                                        isSmsSent = SendSMS.sendSMS_for2FA(mbno, strSMS);
+                                        isSmsSent = SendSMS.sendSMS_for2FA(mobileNumber, strSMS);
 
                                     }
                                 }
@@ -667,7 +664,6 @@ namespace KHelperFunctions
             secret = string.Empty;
             try
             {
-                string secr = GenerateKey();
                 string filepath = Path.Combine(strKeysIndividualFolder,  loginid + "_2faMob.txt");
                 DBKeyManager keyManager = new DBKeyManager();
                 string twoFAFile = keyManager.ReadAllText(filepath);
@@ -736,11 +732,11 @@ namespace KHelperFunctions
                                 if (node.SelectSingleNode("twofatype") != null && node.SelectSingleNode("twofatype").InnerText.Equals("SMS"))
                                 {
                                     string secret = node.SelectSingleNode("secret").InnerText;
-                                    string mbno = node.SelectSingleNode("deviceid").InnerText;
+                                    string mobileNumber = node.SelectSingleNode("deviceid").InnerText;
                                     TwoFactorAuthenticator tfa = new TwoFactorAuthenticator();
                                     string pin = tfa.GetCurrentPIN(secret, false);
                                     string strSMS = "Verification code for Quatefen manager login is " + pin + ". This verification code is valid for 5 minutes. Verification code is confidential. Please do not share it with anyone.";
-                                    isSmsSent = SendSMS.sendSMS_for2FA_2(mbno, strSMS, platform, out strMessage);
+                                    isSmsSent = SendSMS.sendSMS_for2FA_2(mobileNumber, strSMS, platform, out strMessage);
 
                                 }
                             }
