@@ -1643,19 +1643,19 @@ namespace KHelperFunctions
                         var metanode = nodeMetadata.Item(loop);
                         if (metanode.SelectSingleNode("lid") != null)
                         {
-                            bool bilder = false;
+                            bool bBuildDocument = false;
 
                             strLoginId = metanode.SelectSingleNode("lid").InnerText;
                             if (type == 1 && ! string.IsNullOrEmpty(strLoginId))
                             {
-                                bilder = true;
+                                bBuildDocument = true;
                             }
                             if (type ==2 || type == 3)
                             {
-                                bilder = true;
+                                bBuildDocument = true;
                             }
 
-                            if (bilder)
+                            if (bBuildDocument)
                             {
                                 SecureSignDocument objSecureSignDocument = new SecureSignDocument();
 

@@ -19,12 +19,11 @@ namespace KHelperFunctions
         /// </summary>
         public static void fnLogToSpecificFile(string strMessage, string strFileName, int nSeverity = 4)
         {
-            string strLogFile = strFileName;
             try
             {
-                if (!string.IsNullOrEmpty(strLogFile))
+                if (!string.IsNullOrEmpty(strFileName))
                 {
-                    KEventLogger KlogObj = new KEventLogger(strLogFile);
+                    KEventLogger KlogObj = new KEventLogger(strFileName);
                     KlogObj.FileSizeInKb = 2048;
                     KlogObj.NoOfBackups = 100;
                     KlogObj.fnLogMsg(strMessage, nSeverity);

@@ -29,12 +29,12 @@ namespace KHelperFunctions
                     strAppliancePath += "\\";
                 string strGalileoConfigFile = strAppliancePath + "GalaxkeyConfig.xml";
                 KConfigMgr objKConfigMgr = new KConfigMgr(strGalileoConfigFile, true);
-                string UploadImagesFolder = "GDPR";
+                string gdprFolderName = "GDPR";
                 string gssFolder = objKConfigMgr.fnGetStringValue("gss", "gssfolderpath", "");
 
                 // If gssfolderpath is missing the empty default makes this the relative path
                 // "GDPR", resolved against the process working directory.
-                path = Path.Combine(gssFolder, UploadImagesFolder);
+                path = Path.Combine(gssFolder, gdprFolderName);
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
@@ -53,7 +53,7 @@ namespace KHelperFunctions
         /// </summary>
         public static bool fnSaveGDPRCompanyInfo(string email, string info, MySqlConnection connection, out string strError, out string strResult)
         {
-            bool flag = false;
+            bool bResult = false;
             strError = string.Empty;
             MySqlDataReader dataReader = null;
             MySqlCommand cmdObj = null;
@@ -100,8 +100,8 @@ namespace KHelperFunctions
                 cmdObj.Parameters.AddWithValue("@modified", strCurDate);
                 // True when at least one row changed; an update may affect several rows differing
                 // only in case.
-                flag = (cmdObj.ExecuteNonQuery() > 0);
-                strResult = strResult + flag.ToString();
+                bResult = (cmdObj.ExecuteNonQuery() > 0);
+                strResult = strResult + bResult.ToString();
             }
             catch (Exception ex)
             {
@@ -121,7 +121,7 @@ namespace KHelperFunctions
                 }
             }
 
-            return flag;
+            return bResult;
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace KHelperFunctions
         /// </summary>
         public static bool fnGetGDPRCompanyInfo(string sEmail, MySqlConnection connection, out string strError, out string strResult)
         {
-            bool flag = false;
+            bool bResult = false;
             strError = string.Empty;
             MySqlDataReader dataReader = null;
             strResult = string.Empty;
@@ -156,7 +156,7 @@ namespace KHelperFunctions
                         strResult = strResult + info;
                     }
                 }
-                flag = true;
+                bResult = true;
             }
             catch (Exception ex) //Return Error
             {
@@ -174,7 +174,7 @@ namespace KHelperFunctions
                     connection.Close();
                 }
             }
-            return flag;
+            return bResult;
         }
     }
 }

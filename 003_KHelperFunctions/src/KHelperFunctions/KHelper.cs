@@ -308,9 +308,6 @@ namespace KHelperFunctions
                         }
                     }
 
-                    string strPlaform = strAppName;
-                    string strException = strMsg;
-
                     // call webservice
                     String strObject = "CLIENT";
                     String strCommand = "REPORT_EXCEPTION";
@@ -318,9 +315,9 @@ namespace KHelperFunctions
 
                     String strParams = "<parameters>";
                     strParams += "<process_id><![CDATA[" + strProcessID + "]]></process_id>";
-                    strParams += "<platform><![CDATA[" + strPlaform + "]]></platform>";
+                    strParams += "<platform><![CDATA[" + strAppName + "]]></platform>";
                     strParams += "<sitename><![CDATA[" + siteName + "]]></sitename>";
-                    strParams += "<exception><![CDATA[" + strException + " EXCEPTION]]></exception>";
+                    strParams += "<exception><![CDATA[" + strMsg + " EXCEPTION]]></exception>";
                     strParams += "</parameters>";
                     strParams = "&lt;parameters&gt;" + KSecure.SymmIOS.Encrypt(strParams, KSecure.Constants.IOSEXCHANGE) + "&lt;/parameters&gt;";
 
@@ -636,28 +633,28 @@ namespace KHelperFunctions
             Uri uriResult = new Uri(serverNameOrURL);
 
             string hostName = uriResult.DnsSafeHost;
-            IPHostEntry afd = null;
-            IPAddress newip_ex_ip = null;
+            IPHostEntry hostEntry = null;
+            IPAddress hostIP = null;
             try
             {
 
-                if (!IPAddress.TryParse(hostName, out newip_ex_ip))
+                if (!IPAddress.TryParse(hostName, out hostIP))
                 {
 
-                    afd = Dns.GetHostEntry(hostName);
-                    if (afd != null && afd.AddressList != null && afd.AddressList.Length > 0)
+                    hostEntry = Dns.GetHostEntry(hostName);
+                    if (hostEntry != null && hostEntry.AddressList != null && hostEntry.AddressList.Length > 0)
                     {
-                        if (afd.AddressList.Length == 1)
+                        if (hostEntry.AddressList.Length == 1)
                         {
-                            newip_ex_ip = afd.AddressList[0];
+                            hostIP = hostEntry.AddressList[0];
                         }
                         else
                         {
-                            foreach (var ipaddr in afd.AddressList)
+                            foreach (var ipaddr in hostEntry.AddressList)
                             {
                                 if (ipaddr.AddressFamily.Equals(System.Net.Sockets.AddressFamily.InterNetwork))
                                 {
-                                    newip_ex_ip = ipaddr;
+                                    hostIP = ipaddr;
                                     break;
                                 }
                             }
@@ -670,7 +667,7 @@ namespace KHelperFunctions
             }
             finally
             {
-                ip = newip_ex_ip;
+                ip = hostIP;
             }
 
             if (ip != null)
@@ -825,9 +822,8 @@ namespace KHelperFunctions
 
                         if (bResp)
                         {
-                            string enStr = strData;
                             string strDeryptedData = "";
-                            KSecure.SymmIOS.Decrypt(enStr, KSecure.Constants.IOSEXCHANGE, out strDeryptedData);
+                            KSecure.SymmIOS.Decrypt(strData, KSecure.Constants.IOSEXCHANGE, out strDeryptedData);
 
                             // compare version
                             if (!string.IsNullOrEmpty(strDeryptedData))

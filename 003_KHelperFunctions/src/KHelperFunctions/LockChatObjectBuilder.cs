@@ -51,7 +51,7 @@ namespace KHelperFunctions
                 string strMsgID = LockChatFunctions.fnGetValueFromReader<string>(reader, "message_id");
                 DateTime dtModifieDate = DateTime.MinValue;
                 DateTime.TryParse(LockChatFunctions.fnGetValueFromReader<string>(reader, "modified_on"), out dtModifieDate);
-                long groupId = LockChatFunctions.fnGetValueFromReader<long>(reader, "ghost_id");
+                long ghostID = LockChatFunctions.fnGetValueFromReader<long>(reader, "ghost_id");
                 // Only the integer 1 counts as true. Any other value, 2 included, gives false.
                 bool alert = LockChatFunctions.fnGetValueFromReader<int>(reader, "alert_sent") == 1;
                 DateTime movementDate = DateTime.MinValue;
@@ -71,7 +71,7 @@ namespace KHelperFunctions
                     SessionId = strSessionID,
                     MessageId = strMsgID,
                     ModificationDate = dtModifieDate,
-                    GhostID = groupId,
+                    GhostID = ghostID,
                     AlertSent = alert,
                     MovementDate = movementDate
                 };

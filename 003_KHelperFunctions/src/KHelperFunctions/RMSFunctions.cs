@@ -84,7 +84,7 @@ namespace KHelperFunctions
 
                                 XmlNode subNode = node;
                                 XmlNode nodegxkid = node.SelectSingleNode("gxkid");
-                                XmlNode xmlnodestatus4 = node.SelectSingleNode("status");
+                                XmlNode xmlnodestatus = node.SelectSingleNode("status");
                                 string gxkidfromxml = string.Empty;
                                 if (nodegxkid != null)
                                 {
@@ -100,17 +100,17 @@ namespace KHelperFunctions
                                 // A stored request without a status element throws here. The catch
                                 // then turns that into a false return, with the message in
                                 // strerror.
-                                string strStatus = xmlnodestatus4.InnerText;
-                                XmlNode xmlversion = node.SelectSingleNode("requester");
-                                string strversionno = string.Empty;
-                                if (xmlversion != null)
+                                string strStatus = xmlnodestatus.InnerText;
+                                XmlNode xmlnoderequester = node.SelectSingleNode("requester");
+                                string requesterfromxml = string.Empty;
+                                if (xmlnoderequester != null)
                                 {
-                                    strversionno = xmlversion.InnerText;
+                                    requesterfromxml = xmlnoderequester.InnerText;
                                 }
                                 // A request that is not Denied is reused in any other status, such
                                 // as Requested or an approved state, as long as the requester and
                                 // gxkid match. A Denied request never blocks a new one.
-                                if (gxkidfromxml.Equals(gxkid, StringComparison.OrdinalIgnoreCase) && !strStatus.Equals("Denied", StringComparison.OrdinalIgnoreCase)&& strversionno.Equals(strRequester, StringComparison.OrdinalIgnoreCase))
+                                if (gxkidfromxml.Equals(gxkid, StringComparison.OrdinalIgnoreCase) && !strStatus.Equals("Denied", StringComparison.OrdinalIgnoreCase)&& requesterfromxml.Equals(strRequester, StringComparison.OrdinalIgnoreCase))
                                 {
                                     int icount = 0;
                                     if (!string.IsNullOrEmpty(emailfromxml))
@@ -446,7 +446,7 @@ namespace KHelperFunctions
                                 XmlNode requesterxmlnode = node.SelectSingleNode("requester");
                                 XmlNode nodegxkidnode = node.SelectSingleNode("gxkid");
                                 XmlNode nodeEmails = node.SelectSingleNode("emails");
-                                XmlNode xmlnodestatus4 = node.SelectSingleNode("status");
+                                XmlNode xmlnodestatus = node.SelectSingleNode("status");
                                 XmlNode xmlnoderequester = node.SelectSingleNode("requester");
                                 string strrequester = string.Empty;
                                 if (xmlnoderequester != null)
@@ -459,7 +459,7 @@ namespace KHelperFunctions
                                     string requesterinxml = requesterxmlnode.InnerText;
                                     string gxkidfromxml = nodegxkidnode.InnerText;
                                     string emailfromxml = nodeEmails.InnerText;
-                                    string strStatus = xmlnodestatus4.InnerText;
+                                    string strStatus = xmlnodestatus.InnerText;
                                     if (requesterinxml.Equals(strRequester, StringComparison.OrdinalIgnoreCase) && gxkid.Equals(gxkidfromxml, StringComparison.OrdinalIgnoreCase) && !strStatus.Equals("Denied", StringComparison.OrdinalIgnoreCase)&& strrequester.Equals(strRequester, StringComparison.OrdinalIgnoreCase))
                                     {
                                         int icount = 0;

@@ -16,19 +16,18 @@ namespace KHelperFunctions
 			if (!string.IsNullOrEmpty(strDir))
 			{
 				if (!strDir.EndsWith(@"\")) strDir = strDir + @"\";
-				// This also reassigns strDir to the full file path.
-				string strLog4NetFile = strDir = strDir + @"Log4Net.config.xml";
+				string strLog4NetFile = strDir + @"Log4Net.config.xml";
 				FileInfo fi = new FileInfo(strLog4NetFile);
 				if (fi.Exists)
 				{
 					// ConfigureAndWatch reloads the settings whenever this file changes.
 					XmlConfigurator.ConfigureAndWatch(fi);
-					FileLog.fnLogToFile("Syslog Initialized From File:" + strLog4NetFile, 4, "");
+					FileLog.fnLogToFile("Syslog Initialized From File:" + strLog4NetFile, FileLog.INFO, "");
 				}
 				else
 				{
 					XmlConfigurator.Configure();
-					FileLog.fnLogToFile("Syslog Initialized", 4, "");
+					FileLog.fnLogToFile("Syslog Initialized", FileLog.INFO, "");
 				}
 			}
 			else
@@ -44,8 +43,7 @@ namespace KHelperFunctions
 		*/
 		public static void fnLog(string strMessage, int nSeverity = 4, bool bIsAudit = false)
 		{
-			string strFinalMessage = strMessage;
-			fnSysLog(strFinalMessage, nSeverity);
+			fnSysLog(strMessage, nSeverity);
 			if (bIsAudit)
 			{
 				//type is Audit always
@@ -55,7 +53,7 @@ namespace KHelperFunctions
 
 				// The message goes out a second time, now under the audit facility, after the
 				// normal send above.
-				fnSysLog(strFinalMessage, nSeverity);
+				fnSysLog(strMessage, nSeverity);
 
 				// Restore the saved facility so later messages keep their usual category.
 				rapSyslog.Facility = currentFac;
