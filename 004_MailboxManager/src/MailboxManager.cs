@@ -83,7 +83,7 @@ namespace MailboxManager
                         {
                             // The domain is the text after the first "@"; an address with no "@"
                             // is taken whole.
-                            string strRecipienrDomain = strRecipient.Substring(strRecipient.IndexOf('@') + 1);
+                            string strRecipientDomain = strRecipient.Substring(strRecipient.IndexOf('@') + 1);
                             bool bIsHybrid = false;
                             long nCorporateID = -1;
                             // When the lookup fails or finds no row, bIsHybrid stays false and the
@@ -130,7 +130,7 @@ namespace MailboxManager
                                 // rebuild it.
                                 string strHybridMailPayload = entry.getXML().fnConvertToBase64();
                                 var command = new MySqlCommand("INSERT INTO `domain_uploads` (`domain`, `gwaentry`, `email`, `status`, `hybrid_point_url`) VALUES ( @domain, @gwaentry, @email, @status, @hybrid_point_url);", connectionMailDB);
-                                command.Parameters.AddWithValue("@domain", strRecipienrDomain);
+                                command.Parameters.AddWithValue("@domain", strRecipientDomain);
                                 command.Parameters.AddWithValue("@gwaentry", strHybridMailPayload);
                                 command.Parameters.AddWithValue("@email", strRecipient);
                                 // New upload rows start at status 0.
@@ -151,10 +151,10 @@ namespace MailboxManager
             return bReturn;
         }
 
-        private void fnCheckHybridUser(string strDomain,MySqlConnection connectionMain,out bool bIsHybrid,out long nCorproateID)
+        private void fnCheckHybridUser(string strDomain,MySqlConnection connectionMain,out bool bIsHybrid,out long nCorporateID)
         {
             bIsHybrid = false;
-            nCorproateID = -1;
+            nCorporateID = -1;
             MySqlDataReader reader = null;
             try
             {
@@ -166,7 +166,7 @@ namespace MailboxManager
                 if (reader.Read())
                 {
                     bIsHybrid = Convert.ToBoolean(reader["ishybrid"].ToString());
-                    nCorproateID = Convert.ToInt64(reader["user_master_id"].ToString());
+                    nCorporateID = Convert.ToInt64(reader["user_master_id"].ToString());
                 }
 
                 if (reader != null)
@@ -177,10 +177,10 @@ namespace MailboxManager
             }
             catch (Exception) { reader?.Close(); }
         }
-        private void fnCheckHybridIdentity(string strEmail, MySqlConnection connectionMain, out bool bIsHybrid, out long nCorproateID)
+        private void fnCheckHybridIdentity(string strEmail, MySqlConnection connectionMain, out bool bIsHybrid, out long nCorporateID)
         {
             bIsHybrid = false;
-            nCorproateID = -1;
+            nCorporateID = -1;
             MySqlDataReader reader = null;
             try
             {
@@ -192,7 +192,7 @@ namespace MailboxManager
                 if (reader.Read())
                 {
                     bIsHybrid = Convert.ToBoolean(reader["ishybrid"].ToString());
-                    nCorproateID = Convert.ToInt64(reader["user_master_id"].ToString());
+                    nCorporateID = Convert.ToInt64(reader["user_master_id"].ToString());
                 }
 
                 if (reader != null)
@@ -297,17 +297,13 @@ namespace MailboxManager
                     strDataPath += "\\";
 
                 Utility.fnCheckDirectory(strDataPath);
-                var gwaEntry = entry;
                 // For cloud entries, a path not already under the sender is rewritten to
                 // "<sender>/Emails/<gxkid>.gxk". This changes the caller's entry object.
-                if(gwaEntry.strType.Equals("cloud", StringComparison.OrdinalIgnoreCase))
+                if(entry.strType.Equals("cloud", StringComparison.OrdinalIgnoreCase))
                 {
-                    var strPathSenderEmail = gwaEntry.strPath;
-                    if(!strPathSenderEmail.StartsWith(strSender, StringComparison.OrdinalIgnoreCase))
+                    if(!entry.strPath.StartsWith(strSender, StringComparison.OrdinalIgnoreCase))
                     {
-                        string GXKID = gwaEntry.gxkid;
-                        strPathSenderEmail = strSender.Trim().ToLower() +"/Emails/" + GXKID +".gxk";
-                        gwaEntry.strPath = strPathSenderEmail;
+                        entry.strPath = strSender.Trim().ToLower() +"/Emails/" + entry.gxkid +".gxk";
                     }
                 }
                 this.strError = "";
@@ -349,17 +345,13 @@ namespace MailboxManager
                 Utility.fnCheckDirectory(strDataPath);
 
                 this.strError = "";
-                var gwaEntry = entry;
                 //Update the path to local format if the document is cloud type
-                var strSender = gwaEntry.From;
-                if (gwaEntry.strType.Equals("cloud", StringComparison.OrdinalIgnoreCase))
+                var strSender = entry.From;
+                if (entry.strType.Equals("cloud", StringComparison.OrdinalIgnoreCase))
                 {
-                    var strPathSenderEmail = gwaEntry.strPath;
-                    if (!strPathSenderEmail.StartsWith(strSender, StringComparison.OrdinalIgnoreCase))
+                    if (!entry.strPath.StartsWith(strSender, StringComparison.OrdinalIgnoreCase))
                     {
-                        string GXKID = gwaEntry.gxkid;
-                        strPathSenderEmail = strSender.Trim().ToLower() + "/Emails/" + GXKID + ".gxk";
-                        gwaEntry.strPath = strPathSenderEmail;
+                        entry.strPath = strSender.Trim().ToLower() + "/Emails/" + entry.gxkid + ".gxk";
                     }
                 }
                 foreach (string strRecipient in entry.Recipients.Split(new char[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries))
@@ -604,8 +596,7 @@ namespace MailboxManager
                     SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, out strUnencryptedData);
 
                     lstItems = new List<GWAEntry>();
-                    XmlDocument xmlDoc = null;
-                    xmlDoc = new XmlDocument();
+                    XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(strUnencryptedData);
                     if (xmlDoc.DocumentElement != null)
                     {
@@ -631,15 +622,12 @@ namespace MailboxManager
                                 }
                                 bool bEntryAdded = false;
                                 //Update the path to local format if the document is cloud type
-                                var strPath = entry.strPath;
                                 if (entry.strType.Equals("cloud", StringComparison.OrdinalIgnoreCase))
                                 {
                                     var strSender = entry.From;
-                                    if (!strPath.StartsWith(strSender, StringComparison.OrdinalIgnoreCase))
+                                    if (!entry.strPath.StartsWith(strSender, StringComparison.OrdinalIgnoreCase))
                                     {
-                                        string GXKID = entry.gxkid;
-                                        strPath = strSender.Trim().ToLower() + "/Emails/" + GXKID + ".gxk";
-                                        entry.strPath = strPath;
+                                        entry.strPath = strSender.Trim().ToLower() + "/Emails/" + entry.gxkid + ".gxk";
                                     }
                                 }
 
@@ -696,8 +684,7 @@ namespace MailboxManager
                     string strUnencryptedData = "";
                     SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, out strUnencryptedData);
                     lstItems = new List<GWAEntry>();
-                    XmlDocument xmlDoc = null;
-                    xmlDoc = new XmlDocument();
+                    XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(strUnencryptedData);
                     if (xmlDoc.DocumentElement != null)
                     {
@@ -761,8 +748,7 @@ namespace MailboxManager
                     strXML += entry.getXML();
                 }
                 strXML += "</gwalist>";
-                var strEncryptedXML = "";
-                strEncryptedXML = SymmIOS.Encrypt(strXML, Constants.IOSEXCHANGE);
+                var strEncryptedXML = SymmIOS.Encrypt(strXML, Constants.IOSEXCHANGE);
 
                 // The owner address is the second-to-last path segment. The file is written only
                 // when that segment is a valid address, so any other path is silently not written.
@@ -1376,10 +1362,8 @@ namespace MailboxManager
             bool bReturn = false;
             try
             {
-                var lstEntries = new List<GWAEntry>();
-                lstEntries = this.readSentItems(strEmailAddress, strDataPath);
-                var strDataPathForFile = "";
-                strDataPathForFile = Path.Combine(strDataPath, strEmailAddress, "sent.dat");
+                var lstEntries = this.readSentItems(strEmailAddress, strDataPath);
+                var strDataPathForFile = Path.Combine(strDataPath, strEmailAddress, "sent.dat");
 
                 for (int nCounter = 0; nCounter < lstEntries.Count; nCounter++)
                 {
@@ -1412,33 +1396,29 @@ namespace MailboxManager
                     strDataPath += "\\";
 
                 Utility.fnCheckDirectory(strDataPath);
-                var gwaEntry = entry;
-                if(gwaEntry.strType.Equals("cloud", StringComparison.OrdinalIgnoreCase))
+                if(entry.strType.Equals("cloud", StringComparison.OrdinalIgnoreCase))
                 {
-                    var strPathSenderEmail = gwaEntry.strPath;
-                    if(!strPathSenderEmail.StartsWith(strSender, StringComparison.OrdinalIgnoreCase))
+                    if(!entry.strPath.StartsWith(strSender, StringComparison.OrdinalIgnoreCase))
                     {
-                        string GXKID = gwaEntry.gxkid;
-                        strPathSenderEmail = strSender.Trim().ToLower() +"/Emails/" + GXKID +".gxk";
-                        gwaEntry.strPath = strPathSenderEmail;
+                        entry.strPath = strSender.Trim().ToLower() +"/Emails/" + entry.gxkid +".gxk";
                     }
                 }
                 this.strError = "";
                 Utility.fnCheckDirectory(strDataPath + stremail);
-                string strSentItemsPath = strDataPath +stremail + "\\email.dat";
+                string strEmailItemsPath = strDataPath +stremail + "\\email.dat";
                 List<GWAEntry> lstEmailItems = this.readGDPRItems(stremail, strDataPath);
                 if (lstEmailItems != null)
                 {
                     if (lstEmailItems.Find(x => x.gxkid.Equals(entry.gxkid, StringComparison.OrdinalIgnoreCase)) == null)
                     {
                         lstEmailItems.Add(entry);
-                        this.writeListToFile(strSentItemsPath, lstEmailItems);
+                        this.writeListToFile(strEmailItemsPath, lstEmailItems);
                     }
                 }
                 else
                 {
                     lstEmailItems = new List<GWAEntry>();
-                    this.writeListToFile(strSentItemsPath, lstEmailItems);
+                    this.writeListToFile(strEmailItemsPath, lstEmailItems);
                 }
             }
             catch (Exception e)
@@ -1463,15 +1443,14 @@ namespace MailboxManager
                 if (!strDataPath.EndsWith("\\"))
                     strDataPath += "\\";
 
-                string strSentItemsPath = strDataPath + strEmail + "\\email.dat";
-                if (File.Exists(strSentItemsPath))
+                string strEmailItemsPath = strDataPath + strEmail + "\\email.dat";
+                if (File.Exists(strEmailItemsPath))
                 {
-                    string strData = File.ReadAllText(strSentItemsPath);
+                    string strData = File.ReadAllText(strEmailItemsPath);
                     string strUnencryptedData = "";
                     SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, out strUnencryptedData);
                     lstItems = new List<GWAEntry>();
-                    XmlDocument xmlDoc = null;
-                    xmlDoc = new XmlDocument();
+                    XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(strUnencryptedData);
                     if (xmlDoc.DocumentElement != null)
                     {
@@ -1507,7 +1486,7 @@ namespace MailboxManager
                 else
                 {
                     lstItems = new List<GWAEntry>();
-                    strError = "Sent Items file for " + strEmail + "does not exists, Path:" + strSentItemsPath;
+                    strError = "Sent Items file for " + strEmail + "does not exists, Path:" + strEmailItemsPath;
                 }
             }
             catch (Exception e)
@@ -1547,8 +1526,7 @@ namespace MailboxManager
                                 strXML += addEntry.getXML();
                             }
                             strXML += "</addlist>";
-                            var strEncryptedXML = "";
-                            strEncryptedXML = SymmIOS.Encrypt(strXML, Constants.IOSEXCHANGE);
+                            var strEncryptedXML = SymmIOS.Encrypt(strXML, Constants.IOSEXCHANGE);
                             WriteAllText(strDataPathForFile, strDataPath, strEmail, strEncryptedXML);
                         }
                     }
@@ -1574,8 +1552,7 @@ namespace MailboxManager
                     strXML += entry.getXML();
                 }
                 strXML += "</addlist>";
-                var strEncryptedXML = "";
-                strEncryptedXML = SymmIOS.Encrypt(strXML, Constants.IOSEXCHANGE);
+                var strEncryptedXML = SymmIOS.Encrypt(strXML, Constants.IOSEXCHANGE);
                 File.WriteAllText(strPath, strEncryptedXML);
             }
             catch (Exception e)
@@ -1593,15 +1570,14 @@ namespace MailboxManager
                 if (!strDataPath.EndsWith("\\"))
                     strDataPath += "\\";
 
-                string strSentItemsPath = strDataPath + strEmail + "\\add.dat";
-                if (FileExists(strSentItemsPath, strDataPath, strEmail))
+                string strAddItemsPath = strDataPath + strEmail + "\\add.dat";
+                if (FileExists(strAddItemsPath, strDataPath, strEmail))
                 {
-                    string strData = ReadAllText(strSentItemsPath, strDataPath, strEmail);
+                    string strData = ReadAllText(strAddItemsPath, strDataPath, strEmail);
                     string strUnencryptedData = "";
                     SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, out strUnencryptedData);
                     lstItems = new List<ADDEntry>();
-                    XmlDocument xmlDoc = null;
-                    xmlDoc = new XmlDocument();
+                    XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(strUnencryptedData);
                     if (xmlDoc.DocumentElement != null)
                     {
@@ -1637,7 +1613,7 @@ namespace MailboxManager
                 else
                 {
                     lstItems = new List<ADDEntry>();
-                    strError = "Authorised Data Distribution file for " + strEmail + "does not exists, Path:" + strSentItemsPath;
+                    strError = "Authorised Data Distribution file for " + strEmail + "does not exists, Path:" + strAddItemsPath;
                 }
             }
             catch (Exception e)
@@ -1658,16 +1634,15 @@ namespace MailboxManager
                 if (!strDataPath.EndsWith("\\"))
                     strDataPath += "\\";
 
-                string strSentItemsPath = strDataPath +strEmail + "\\email.dat";
+                string strEmailItemsPath = strDataPath +strEmail + "\\email.dat";
                 var statistics = this.fnGetStatistics(strEmail, strDataPath, true);
-                if (File.Exists(strSentItemsPath))
+                if (File.Exists(strEmailItemsPath))
                 {
-                    string strData = File.ReadAllText(strSentItemsPath);
+                    string strData = File.ReadAllText(strEmailItemsPath);
                     string strUnencryptedData = "";
                     SymmIOS.Decrypt(strData, Constants.IOSEXCHANGE, out strUnencryptedData);
                     lstItems = new List<GWAEntry>();
-                    XmlDocument xmlDoc = null;
-                    xmlDoc = new XmlDocument();
+                    XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(strUnencryptedData);
                     if (xmlDoc.DocumentElement != null)
                     {
@@ -1692,13 +1667,10 @@ namespace MailboxManager
                                 //Update the path to local format if the document is cloud type
                                 if (entry.strType.Equals("cloud", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    var strPath = entry.strPath;
                                     var strSender = entry.From;
-                                    if (!strPath.StartsWith(strSender,StringComparison.OrdinalIgnoreCase))
+                                    if (!entry.strPath.StartsWith(strSender,StringComparison.OrdinalIgnoreCase))
                                     {
-                                        string GXKID = entry.gxkid;
-                                        strPath = strSender.Trim().ToLower() + "/Emails/" + GXKID + ".gxk";
-                                        entry.strPath = strPath;
+                                        entry.strPath = strSender.Trim().ToLower() + "/Emails/" + entry.gxkid + ".gxk";
                                     }
                                 }
                                 if (lstItems.Count > 0)
@@ -1722,7 +1694,7 @@ namespace MailboxManager
                 else
                 {
                     lstItems = new List<GWAEntry>();
-                    strError = "Inbox file for " + strEmail + "does not exists, Path:" + strSentItemsPath;
+                    strError = "Inbox file for " + strEmail + "does not exists, Path:" + strEmailItemsPath;
                 }
             }
             catch (Exception e)
