@@ -13,8 +13,7 @@ namespace DaldeRen
 		public static string MY_KEYS_FOLDER = "MySecurityKeys";
 		public static string KEYS_FILE = "quatefenshare.dat";
 		/// <summary>
-		/// Marker string kept with the key file name; the shown code does not say where in the file
-		/// it is written or checked.
+		/// Marker string kept with the key file name.
 		/// </summary>
 		public static string KEYS_FILE_SIGN = "#GKDF#";
         public static string SHELLFOLDER_GUID = "a1bdfe60-128a-45fb-920e-16122e19e8c5";
